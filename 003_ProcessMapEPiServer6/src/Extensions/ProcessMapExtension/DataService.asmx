@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="ProcessMap.Server.WebService.DataService, ProcessMap.Server" %>
