@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # examples/site.sh VERSION [stop]
-# Assembles the example site of one plug-in version (4, 5, 6 or 7) into /tmp/processmap-siteVERSION
+# Assembles the example site of one plug-in version (4, 5, 6 or 7) into $PROCESSMAP_SITES/processmap-siteVERSION (default /tmp)
 # (host pages, the plug-in's web content, bin/*.dll of its build, the example's web.config, content,
 # language file and map data) and serves it on http://127.0.0.1/ with fastcgi-mono-server4 behind
 # nginx. A running instance of any version is stopped first; "stop" only stops. Build first.
@@ -14,11 +14,12 @@ case "$version" in
   7) part=004_ProcessMapEPiServer7 ;;
   *) echo "unknown version $version" >&2; exit 2 ;;
 esac
-site=/tmp/processmap-site$version
+sites="${PROCESSMAP_SITES:-/tmp}"
+site=$sites/processmap-site$version
 port=$((9000 + version))
 
 # Stop what an earlier run started (only the processes whose ids it wrote down).
-for pidfile in /tmp/processmap-site*/run/*.pid; do
+for pidfile in "$sites"/processmap-site*/run/*.pid; do
   [ -f "$pidfile" ] || continue
   pid=$(cat "$pidfile")
   if kill -0 "$pid" 2>/dev/null; then
