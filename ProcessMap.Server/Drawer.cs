@@ -10,7 +10,6 @@ namespace ProcessMap.Server
     public static class Drawer
     {
         private static readonly Regex MapFile = new Regex(@"^[\w\-.]+\.xml$", RegexOptions.IgnoreCase);
-        private static readonly Regex SafeScheme = new Regex(@"^(https?:|mailto:|(?![\w+.\-]*:))", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// The item texts of the map XML joined with spaces ("" for an empty map).
@@ -54,15 +53,6 @@ namespace ProcessMap.Server
                 "function " + helper.OpenProcessMapName + "(fileName) { ProcessMap_Open('" + helper.MapName + "', '" + layerId + "', fileName); }");
             return new XElement("div", new XAttribute("id", layerId), new XAttribute("class", "processMapLayer"), map, script)
                 .ToString(SaveOptions.DisableFormatting);
-        }
-
-        /// <summary>
-        /// True for a link target that may become an area href: not empty, no control characters,
-        /// and no scheme other than http, https or mailto.
-        /// </summary>
-        internal static bool IsSafeTarget(string target)
-        {
-            return !string.IsNullOrWhiteSpace(target) && !target.Any(char.IsControl) && SafeScheme.IsMatch(target.Trim());
         }
     }
 }

@@ -96,7 +96,7 @@ namespace ProcessMap.Server
                 var html = new XElement("map", new XAttribute("name", DefaultMapName));
                 foreach (ShapeNode node in diagram.Nodes)
                 {
-                    if (Drawer.IsSafeTarget(node.HyperLink))
+                    if (!string.IsNullOrWhiteSpace(node.HyperLink))
                     {
                         Rectangle r = Diagram.DocToImage(clip, Zoom, node.Bounds);
                         html.Add(new XElement("area", new XAttribute("shape", "rect"),
