@@ -13,6 +13,7 @@ using ProcessMap.EpiserverX;
 using ProcessMap.EpiserverX.Common;
 using ProcessMap.EPiServer4.Property;
 using ProcessMap.EPiServerX.Common.Extensions;
+using ProcessMapExtension = ProcessMap.EPiServerX.Common.Extensions.ProcessMapExtension;
 using ProcessMap.Server;
 using ProcessMap.Server.Common;
 using ProcessMapEditor.Data;

@@ -18,6 +18,7 @@ using ProcessMap.EpiserverX;
 using ProcessMap.EpiserverX.Common;
 using ProcessMap.EpiserverX.Common.Property;
 using ProcessMap.EPiServerX.Common.Extensions;
+using ProcessMapExtension = ProcessMap.EPiServerX.Common.Extensions.ProcessMapExtension;
 using ProcessMap.EPiServer4.Core;
 using ProcessMapEditor.Data.V3;
 using Beldavia;

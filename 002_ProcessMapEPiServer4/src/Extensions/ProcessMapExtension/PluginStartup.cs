@@ -16,6 +16,7 @@ using log4net;
 using ProcessMap.EPiServer4.Core;
 using EPiServer;
 using EPiServer.Core;
+using PageEventArgs = EPiServer.Core.PageEventArgs;
 using EPiServer.DataAbstraction;
 using ProcessMap.EPiServer4.Property;
 using EPiServer.Security;
@@ -158,7 +159,7 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
                 BaseEPiUtil.ApplicationVirtualDir = UriUtil.EnsureSlashAtEnd(objApp.Context.Request.ApplicationPath);
                 BaseEPiUtil.ApplicationPath = objApp.Context.Server.MapPath(BaseEPiUtil.ApplicationVirtualDir);
                 Uri u = objApp.Context.Request.Url;
-                DataFactory.ProcessMapBasePath = u.Scheme + Uri.SchemeDelimiter + u.Host + BaseEPiUtil.ProcessMapExtensionVirtualDir;
+                ProcessMapEditor.Data.DataFactory.ProcessMapBasePath = u.Scheme + Uri.SchemeDelimiter + u.Host + BaseEPiUtil.ProcessMapExtensionVirtualDir;
                 BaseEPiUtil.XMLDataPath = Directory.Exists(BaseEPiUtil.WebConfigXMLDataPath) ? BaseEPiUtil.WebConfigXMLDataPath
                     : objApp.Context.Server.MapPath(BaseEPiUtil.ProcessMapExtensionVirtualDir + "ProcessMapData/ProcessMap_XMLDefinitions");
 
@@ -344,6 +345,7 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
 
         private static void DeleteFiles(string xmlFile)
         {
+            xmlFile = xmlFile.Split('|')[0]; // the stored value is "file.xml| map text"
             if (!xmlFile.EndsWith(".xml"))
             {
                 return;

@@ -287,6 +287,7 @@ namespace ProcessMap.EPiServerCMS.Extensions.ProcessMapExtension
 
 		private static void DeleteFiles(string xmlFile)
 		{
+			xmlFile = xmlFile.Split('|')[0]; // the stored value is "file.xml| map text"
 			if (!xmlFile.EndsWith(".xml"))
 				return;
 
