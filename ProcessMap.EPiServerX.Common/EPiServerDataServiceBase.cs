@@ -116,7 +116,7 @@ namespace ProcessMap.EpiserverX.Common
                 path = publishedPath;
                 virtualDir = publishedVirtualDir;
             }
-            if (string.IsNullOrEmpty(identifier))
+            if (!identifier.EndsWith(".xml"))
             {
                 return null;
             }

@@ -7,11 +7,12 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 version="${1:?usage: examples/site.sh VERSION [stop]}"
+ext=Extensions/ProcessMapExtension
 case "$version" in
   4) part=002_ProcessMapEPiServer4 ;;
   5) part=005_ProcessMapEPiServerCMS ;;
   6) part=003_ProcessMapEPiServer6 ;;
-  7) part=004_ProcessMapEPiServer7 ;;
+  7) part=004_ProcessMapEPiServer7 ext=Plugins/ProcessMap ;;
   *) echo "unknown version $version" >&2; exit 2 ;;
 esac
 sites="${PROCESSMAP_SITES:-/tmp}"
@@ -38,12 +39,18 @@ mkdir -p "$site/bin" "$site/run/tmp"
 cp -r examples/host/. "$site/"
 (cd "$part/src" && find . -type f \( -name '*.aspx' -o -name '*.ascx' -o -name '*.asmx' -o -name '*.css' -o -name '*.js' \) \
   -exec cp --parents {} "$site/" \;)
+# The web service, style and script are the same for every version: 003's serve a part without its own.
+mkdir -p "$site/$ext"
+(cd 003_ProcessMapEPiServer6/src/Extensions/ProcessMapExtension && cp -n DataService.asmx ProcessMap.css ProcessMap.js "$site/$ext/")
 cp "$bin"/*.dll "$site/bin/"
 example="examples/EPiServer$version"
 sed "s|@SITE@|$site|g" "$example/web.config" > "$site/web.config"
-cp -r "$example/App_Data" "$example/lang" "$site/"
-mkdir -p "$site/Extensions/ProcessMapExtension"
-cp -r "$example/ProcessMapData" "$site/Extensions/ProcessMapExtension/"
+# An example without its own language file or map files shares EPiServer 6's.
+shared() { if [ -e "$example/$1" ]; then echo "$example/$1"; else echo "examples/EPiServer6/$1"; fi; }
+cp -r "$example/App_Data" "$(shared lang)" "$site/"
+cp -r "$(shared ProcessMapData)" "$site/$ext/"
+# The example's other folders (file folders, host pages of its version) go into the site as they are.
+find "$example" -mindepth 1 -maxdepth 1 -type d ! -name App_Data ! -name lang ! -name ProcessMapData -exec cp -r {} "$site/" \;
 
 cat > "$site/run/nginx.conf" <<EOF
 worker_processes 1;

@@ -27,7 +27,7 @@ namespace ProcessMap.EPiServer7
             var linksChildren = DataService.Instance.GetContentLinks(parent,type ,ownerContentLink, "", "");
             if (linksChildren != null && linksChildren.Any())
             {
-                tbody.InnerHtml = linksChildren.Select(x => string.Format("<tr><td>{0}</td><td><a href='test.aspx?parentId={6}&type={5}'>{1}</a></td><td>{2}</td><td>{3}</td><td>{4}</td></tr>",
+                tbody.InnerHtml = linksChildren.Select(x => string.Format("<tr><td>{0}</td><td><a href='Test.aspx?parentId={6}&type={5}'>{1}</a></td><td>{2}</td><td>{3}</td><td>{4}</td></tr>",
                         HttpUtility.HtmlEncode(x.Id),
                         HttpUtility.HtmlEncode(x.Title),
                         HttpUtility.HtmlEncode(x.Url),

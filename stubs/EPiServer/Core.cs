@@ -4,13 +4,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
 using EPiServer.Web.PropertyControls;
 
 namespace EPiServer.Core
 {
     public enum VersionStatus { NotCreated, CheckedOut, CheckedIn, Published, PreviouslyPublished, Rejected }
 
-    public enum PagePublishedStatus { Ignore, Published }
+    public enum PagePublishedStatus { Ignore, Published, PublishedIgnoreDates }
 
     public enum PropertyDataType { Boolean, Number, FloatNumber, PageType, PageReference, Date, String, LongString }
 
@@ -45,13 +47,13 @@ namespace EPiServer.Core
             return link == null || link.ID == 0;
         }
 
-        /// <summary>The page that a URL with "id=5" or "id=5_12" in its query names, else null.</summary>
+        /// <summary>The page that a URL with "id=5" or "id=5_12" in its query names, else EmptyReference.</summary>
         public static PageReference ParseUrl(string url)
         {
             int q = (url ?? "").IndexOf('?');
             string id = q < 0 ? null : HttpUtility.ParseQueryString(url.Substring(q + 1))["id"];
             int n;
-            return id != null && int.TryParse(id.Split('_')[0], out n) ? new PageReference(id) : null;
+            return id != null && int.TryParse(id.Split('_')[0], out n) ? new PageReference(id) : EmptyReference;
         }
 
         public static bool operator ==(PageReference a, PageReference b)
@@ -83,7 +85,7 @@ namespace EPiServer.Core
 
     /// <summary>One language branch of one version of a page, with its property values.</summary>
     [Serializable]
-    public class PageData
+    public partial class PageData
     {
         public PageData()
         {
@@ -131,6 +133,12 @@ namespace EPiServer.Core
             return status == PagePublishedStatus.Ignore || Status == VersionStatus.Published;
         }
 
+        /// <summary>EPiServer 4: the page's address in the language.</summary>
+        public string DetermineAutomaticURL(string language)
+        {
+            return UriSupport.AddLanguageSelection(LinkURL, string.IsNullOrEmpty(language) ? LanguageBranch : language);
+        }
+
         public PageData CreateWritableClone()
         {
             var clone = (PageData)MemberwiseClone();
@@ -164,6 +172,21 @@ namespace EPiServer.Core
             get { return _items.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)); }
         }
 
+        public PropertyData this[int index]
+        {
+            get { return _items[index]; }
+        }
+
+        public int Count
+        {
+            get { return _items.Count; }
+        }
+
+        public bool Exists(string name)
+        {
+            return this[name] != null;
+        }
+
         public void Add(PropertyData property)
         {
             _items.Add(property);
@@ -182,7 +205,7 @@ namespace EPiServer.Core
 
     /// <summary>The value of one property of a page; subclasses say how it is held and parsed.</summary>
     [Serializable]
-    public abstract class PropertyData
+    public abstract partial class PropertyData
     {
         private bool _isNull = true;
 
@@ -221,6 +244,7 @@ namespace EPiServer.Core
         protected void Modified()
         {
             _isNull = false;
+            IsModified = true;
         }
 
         public virtual void Clear()
@@ -228,6 +252,7 @@ namespace EPiServer.Core
             ThrowIfReadOnly();
             SetDefaultValue();
             _isNull = true;
+            IsModified = true;
         }
 
         public virtual IPropertyControl CreatePropertyControl()
@@ -245,6 +270,7 @@ namespace EPiServer.Core
         public void MakeReadOnly()
         {
             IsReadOnly = true;
+            IsModified = false;
         }
 
         public virtual string ToWebString()
@@ -289,6 +315,25 @@ namespace EPiServer.Core
     public class PropertyLongString : PropertyString
     {
         public override PropertyDataType Type { get { return PropertyDataType.LongString; } }
+
+        /// <summary>EPiServer 4: before rendering, the configuration and the page's properties (PageLink among them).</summary>
+        public virtual void InitializeData(ApplicationConfiguration config, PropertyDataCollection properties)
+        {
+        }
+
+        /// <summary>EPiServer 4: the property fills the container, renderType "edit" or "default".</summary>
+        public virtual void CreateChildControls(string renderType, Control container)
+        {
+            container.Controls.Add(new LiteralControl(ToWebString()));
+        }
+
+        /// <summary>EPiServer 4: runs the handler when the page validates; IsValid false shows the error.</summary>
+        protected Control CreateCustomParseValidator(ServerValidateEventHandler handler)
+        {
+            var validator = new CustomValidator { ErrorMessage = "The value of " + Name + " is not valid.", EnableClientScript = false };
+            validator.ServerValidate += handler;
+            return validator;
+        }
     }
 
     [Serializable]

@@ -101,6 +101,15 @@ namespace EPiServer.DataAbstraction
             }
             return list;
         }
+
+        /// <summary>EPiServer 4: every stored version of the page, all language branches.</summary>
+        public static PageVersionCollection List(PageReference pageLink)
+        {
+            var list = new PageVersionCollection();
+            foreach (var language in DataFactory.Instance.Languages)
+                list.AddRange(List(pageLink, language.LanguageID));
+            return list;
+        }
     }
 
     public class PageVersionCollection : List<PageVersion>
@@ -116,6 +125,12 @@ namespace EPiServer.DataAbstraction
 
         public string LanguageID { get; private set; }
         public CultureInfo Culture { get { return CultureInfo.GetCultureInfo(LanguageID); } }
+
+        /// <summary>EPiServer 4 (this host has no disabled languages).</summary>
+        public static LanguageBranchCollection List(bool enabledOnly)
+        {
+            return ListEnabled();
+        }
 
         public static LanguageBranchCollection ListEnabled()
         {

@@ -13,7 +13,7 @@ using EPiServer.Filters;
 namespace EPiServer.DataAccess
 {
     [Flags]
-    public enum SaveAction { None = 0, Save = 1, CheckIn = 2, Publish = 4, ForceNewVersion = 0x80 }
+    public enum SaveAction { None = 0, Save = 1, CheckIn = 2, Publish = 4, ForceNewVersion = 0x80, ForceCurrentVersion = 0x100 }
 }
 
 namespace EPiServer.Filters
@@ -52,7 +52,7 @@ namespace EPiServer
     /// The content store: every version of every language branch of every page, held as read-only
     /// PageData. GetPage without a version gives the published version, else the latest.
     /// </summary>
-    public class DataFactory
+    public partial class DataFactory
     {
         private static readonly object InstanceLock = new object();
         private static DataFactory _instance;
@@ -142,7 +142,7 @@ namespace EPiServer
                 if (!MasterLanguage.ContainsKey(id))
                     MasterLanguage[id] = language;
                 var old = Versions.FirstOrDefault(v => !isNew && v.PageLink.Equals(page.PageLink) && v.LanguageBranch == language);
-                bool inPlace = old != null && old.Status != VersionStatus.Published && (action & SaveAction.ForceNewVersion) == 0;
+                bool inPlace = old != null && ((action & SaveAction.ForceCurrentVersion) != 0 || old.Status != VersionStatus.Published && (action & SaveAction.ForceNewVersion) == 0);
                 stored = page.CreateWritableClone();
                 stored.LanguageBranch = language;
                 stored.PageLink = new PageReference(id, inPlace ? old.PageLink.WorkID : _nextWorkId++);
@@ -158,10 +158,12 @@ namespace EPiServer
                 }
                 if (inPlace)
                     Versions.Remove(old);
-                stored.MakeReadOnly();
                 Versions.Add(stored);
             }
             Raise(isNew ? CreatedPage : SavedPage, new PageEventArgs(stored.PageLink, stored));
+            if (SavedContent != null)
+                SavedContent(this, new ContentEventArgs(stored));
+            stored.MakeReadOnly();
             return stored.PageLink;
         }
 

@@ -77,7 +77,7 @@ namespace EPiServer.Web.PropertyControls
     /// Shows a property (view mode) or its input (edit mode); the default shows the value as text
     /// and edits it in a text box.
     /// </summary>
-    public class PropertyDataControl : WebControl, IPropertyControl, INamingContainer
+    public partial class PropertyDataControl : WebControl, IPropertyControl, INamingContainer
     {
         private TextBox _textBox;
 
@@ -158,10 +158,24 @@ namespace EPiServer.Web.WebControls
 
         protected override void CreateChildControls()
         {
-            var property = ((PageBase)Page).CurrentPage.Property[PropertyName];
+            var page = ((PageBase)Page).CurrentPage;
+            var property = page.Property[PropertyName];
             if (property == null)
                 return;
-            PropertyControl = property.CreatePropertyControl() ?? new PropertyDataControl();
+            PropertyControl = property.CreatePropertyControl();
+            var hook = property.GetType().GetMethod("CreateChildControls", new[] { typeof(string), typeof(Control) });
+            if (PropertyControl == null && hook != null && hook.DeclaringType != typeof(PropertyLongString))
+            {
+                // EPiServer 4: the property fills this control itself (an edit value goes back when the page validates).
+                var properties = new PropertyDataCollection();
+                properties.Add(new PropertyPageReference { Name = "PageLink", PageLink = page.PageLink });
+                foreach (PropertyData p in page.Property)
+                    properties.Add(p);
+                ((PropertyLongString)property).InitializeData(Global.EPConfig, properties);
+                ((PropertyLongString)property).CreateChildControls(EditMode ? "edit" : "default", this);
+                return;
+            }
+            PropertyControl = PropertyControl ?? new PropertyDataControl();
             PropertyControl.PropertyData = property;
             PropertyControl.RenderType = EditMode ? RenderType.Edit : RenderType.Default;
             var control = (Control)PropertyControl;

@@ -33,7 +33,7 @@ namespace ProcessMap.EPiServer7.Stores
                 identifier = DataService.Instance.SaveProcessMap(null, "");
             }
             var moveFi = new FileInfo(directory.FullName + "\\" + identifier);
-            moveFi.MoveTo(directory.FullName + "\\" + identifier);
+            moveFi.MoveTo(directory.FullName + "\\" + (identifier = TempFilePrefix + identifier));
             string localization = CultureInfo.CurrentUICulture.TextInfo.CultureName;
             string redirectUrl = PropertyProcessMapControlUtil.CreateProcessMapEditorUrl(pageId, parentPageId, folderId,
                 identifier, vertLine, horizLine, localization);

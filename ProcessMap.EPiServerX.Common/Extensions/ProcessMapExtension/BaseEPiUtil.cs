@@ -28,11 +28,12 @@ namespace ProcessMap.EPiServerX.Common.Extensions.ProcessMapExtension
         public static string XMLDataPath { get; set; }
 
         /// <summary>
-        /// The plug-in's folder, ending with "/": ApplicationVirtualDir + "Extensions/ProcessMapExtension/" unless set.
+        /// The plug-in's folder, ending with "/": ApplicationVirtualDir + "Extensions/ProcessMapExtension/" unless set
+        /// ("~/" in a set value stands for ApplicationVirtualDir).
         /// </summary>
         public static string ProcessMapExtensionVirtualDir
         {
-            get { return _extensionVirtualDir ?? (ApplicationVirtualDir ?? "/") + "Extensions/ProcessMapExtension/"; }
+            get { return (_extensionVirtualDir ?? "~/Extensions/ProcessMapExtension/").Replace("~/", ApplicationVirtualDir ?? "/"); }
             set { _extensionVirtualDir = value; }
         }
 

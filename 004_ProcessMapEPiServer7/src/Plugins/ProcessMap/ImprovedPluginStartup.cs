@@ -24,6 +24,7 @@ using ProcessMap.EPiServer7.Common.Plugins.ProcessMap;
 using ProcessMap.EPiServer7.Core;
 using ProcessMap.EPiServer7.Property;
 using ProcessMap.EPiServerX.Common.Extensions;
+using ProcessMapExtension = ProcessMap.EPiServerX.Common.Extensions.ProcessMapExtension;
 using ProcessMap.Server;
 using CoreDataService = ProcessMap.EPiServer7.Common.Core.DataService;
 using SiteDataService = ProcessMap.EPiServer7.Core.DataService;

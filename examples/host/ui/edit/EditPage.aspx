@@ -7,7 +7,8 @@
 <script runat="server">
     // Stand-in host (examples/host): edit mode of a page. Every property of the latest version of
     // the language branch is shown through its edit control; Save, Publish, Copy and Delete go
-    // through the DataFactory, which raises the page events.
+    // through the DataFactory, which raises the page events. Save and publish validate first
+    // (EPiServer 4 properties take their edit value back in a validator).
     private PageData _page;
 
     public override PageData CurrentPage
@@ -39,6 +40,8 @@
 
     private void Store(SaveAction action)
     {
+        if (!IsValid)
+            return;
         foreach (Control control in Properties.Controls)
             if (control is Property && ((Property)control).PropertyControl != null)
                 ((Property)control).PropertyControl.ApplyChanges();
@@ -85,8 +88,8 @@
         <p>
             <asp:Button ID="SaveButton" Text="Save" OnClick="Save" runat="server" />
             <asp:Button ID="PublishButton" Text="Save and publish" OnClick="Publish" runat="server" />
-            <asp:Button ID="CopyButton" Text="Copy" OnClick="Copy" runat="server" />
-            <asp:Button ID="DeleteButton" Text="Delete" OnClick="Delete" OnClientClick="return confirm('Delete this page and the pages below it?');" runat="server" />
+            <asp:Button ID="CopyButton" Text="Copy" OnClick="Copy" CausesValidation="false" runat="server" />
+            <asp:Button ID="DeleteButton" Text="Delete" OnClick="Delete" CausesValidation="false" OnClientClick="return confirm('Delete this page and the pages below it?');" runat="server" />
         </p>
     </form>
 </body>

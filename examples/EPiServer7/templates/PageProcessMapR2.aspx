@@ -1,0 +1,1 @@
+PageProcessMap.aspx
