@@ -175,10 +175,7 @@ namespace ProcessMap.Tests.Server
             Func<string, string, string> adminWith = (xmlDataPath, expected) =>
             {
                 File.WriteAllText(Site.Folder + "/web.config", config.Replace("<appSettings>", "<appSettings><add key=\"XMLDataPath\" value=\"" + xmlDataPath + "\" />"));
-                string html = "";
-                for (int i = 0; i < 60 && !html.Contains(expected); i++, System.Threading.Thread.Sleep(500))
-                    try { html = Editor().Get(Admin); } catch (System.Net.WebException) { }
-                return html;
+                return ExampleSite.WhenItShows(Editor, Admin, expected);
             };
             try
             {

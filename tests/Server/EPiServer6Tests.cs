@@ -49,9 +49,7 @@ namespace ProcessMap.Tests.Server
         [Fact]
         public void StartUp_CopiesSymbolFilesAndDocumentTypeImagesIntoTemplateFolder()
         {
-            foreach (string kind in new[] { "Symbols", "DocumentTypeImages" })
-                foreach (string resource in Directory.GetFiles(ExampleSite.Root + "/ProcessMap.Server/Resources/" + kind))
-                    Assert.Equal(File.ReadAllBytes(resource), File.ReadAllBytes(_data + "Templates/" + (kind == "Symbols" ? "" : kind + "/") + Path.GetFileName(resource)));
+            ExampleSite.AssertTemplatesCopied(_data + "Templates/");
         }
 
         [Fact]
@@ -162,15 +160,6 @@ namespace ProcessMap.Tests.Server
             Assert.DoesNotContain("callback(", b.Get(frame + HttpUtility.UrlEncode("alert(1)")));
         }
 
-        /// <summary>The page as a new editor sees it once the application has restarted on a changed web.config.</summary>
-        private static string Restarted(string path, string expected)
-        {
-            string html = "";
-            for (int i = 0; i < 60 && !html.Contains(expected); i++, System.Threading.Thread.Sleep(500))
-                try { html = Editor().Get(path); } catch (System.Net.WebException) { }
-            return html;
-        }
-
         [Fact]
         public void AdminMenuEntry_OpensTheClientOnTheStartPage_AndReportsAMissingDataFolder()
         {
@@ -185,12 +174,12 @@ namespace ProcessMap.Tests.Server
             try
             {
                 File.WriteAllText(_site.Folder + "/web.config", config.Replace("<appSettings>", "<appSettings><add key=\"XMLDataPath\" value=\"/nonexistent\" />"));
-                Assert.Contains("File paths: The XMLDataPath folder of web.config does not exist;", Restarted(admin, "File paths: The"));
+                Assert.Contains("File paths: The XMLDataPath folder of web.config does not exist;", ExampleSite.WhenItShows(Editor, admin, "File paths: The"));
             }
             finally
             {
                 File.WriteAllText(_site.Folder + "/web.config", config);
-                Restarted(admin, "File paths: OK");
+                ExampleSite.WhenItShows(Editor, admin, "File paths: OK");
             }
         }
 

@@ -48,21 +48,12 @@ namespace ProcessMap.Tests.Server
                 + operation + " xmlns=\"urn:ProcessMap\">" + args + "</" + operation + "></soap:Body></soap:Envelope>", "text/xml; charset=utf-8",
                 headers.Concat(new[] { "SOAPAction: \"urn:ProcessMap/" + operation + "\"" }).ToArray());
 
-        /// <summary>Whether the condition holds within 30 s (a changed web.config restarts the site).</summary>
-        private static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 60; i++, System.Threading.Thread.Sleep(500)) if (condition()) return true;
-            return false;
-        }
-
         private static string Copy(ExampleSite b) => Regex.Match(b.PostBack(Edit + 3, null, "CopyButton"), @"Edit Order process \[(\d+)_").Groups[1].Value;
 
         [Fact]
         public void StartUp_CopiesSymbolFilesAndDocumentTypeImagesIntoTheTemplateFolder()
         {
-            foreach (string kind in new[] { "Symbols", "DocumentTypeImages" })
-                foreach (string resource in Directory.GetFiles(ExampleSite.Root + "/ProcessMap.Server/Resources/" + kind))
-                    Assert.Equal(File.ReadAllBytes(resource), File.ReadAllBytes(_data + "Templates/" + (kind == "Symbols" ? "" : kind + "/") + Path.GetFileName(resource)));
+            ExampleSite.AssertTemplatesCopied(_data + "Templates/");
         }
 
         [Fact]
@@ -226,13 +217,13 @@ namespace ProcessMap.Tests.Server
             try
             {
                 File.WriteAllText(_site.Folder + "/web.config", config.Replace("\"searchActive\" value=\"true\"", "\"searchActive\" value=\"false\""));
-                Assert.True(Eventually(() => b.Get("/SearchTest.aspx?search=handbook").Contains("<tbody id=\"tbody\"></tbody>")));
+                Assert.Contains("<tbody id=\"tbody\"></tbody>", ExampleSite.WhenItShows(() => b, "/SearchTest.aspx?search=handbook", "<tbody id=\"tbody\"></tbody>"));
                 Assert.Equal("/Global/Documents/handbook.txt handbook.txt", Rows(b.Get("/SearchTest.aspx?search=%2fGlobal%2fDocuments%2fhandbook.txt"))[0]);
             }
             finally
             {
                 File.WriteAllText(_site.Folder + "/web.config", config);
-                Assert.True(Eventually(() => b.Get("/SearchTest.aspx?search=handbook").Contains("handbook.txt")));
+                Assert.Contains("handbook.txt", ExampleSite.WhenItShows(() => b, "/SearchTest.aspx?search=handbook", "handbook.txt"));
             }
         }
 

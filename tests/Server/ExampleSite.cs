@@ -37,6 +37,26 @@ namespace ProcessMap.Tests.Server
             return this;
         }
 
+        /// <summary>
+        /// The page once it contains expected, asked for by a new browser each time for up to 30 s (a changed
+        /// web.config restarts the application, which ends sign-ins).
+        /// </summary>
+        public static string WhenItShows(Func<ExampleSite> browser, string path, string expected)
+        {
+            string html = "";
+            for (int i = 0; i < 60 && !html.Contains(expected); i++, System.Threading.Thread.Sleep(500))
+                try { html = browser().Get(path); } catch (WebException) { }
+            return html;
+        }
+
+        /// <summary>Asserts that start-up wrote the embedded symbol files and document type images into the templates folder.</summary>
+        public static void AssertTemplatesCopied(string templates)
+        {
+            foreach (string kind in new[] { "Symbols", "DocumentTypeImages" })
+                foreach (string resource in Directory.GetFiles(Root + "/ProcessMap.Server/Resources/" + kind))
+                    Xunit.Assert.Equal(File.ReadAllBytes(resource), File.ReadAllBytes(templates + (kind == "Symbols" ? "" : kind + "/") + Path.GetFileName(resource)));
+        }
+
         public void Dispose()
         {
             Script(" stop");
