@@ -325,7 +325,6 @@ namespace ProcessMap.EPiServer4.Property
 				
                 //save frindly name
 				string title = Drawer.GetMapText(DataService.Instance.LoadProcessMap(_hiData.Text));
-				// An empty box skips this block, leaving Value unchanged.
 				if (string.IsNullOrEmpty(_hiData.Text) && string.IsNullOrEmpty(title))
 				{
                     this.Value = String.Empty;
@@ -336,6 +335,10 @@ namespace ProcessMap.EPiServer4.Property
 					//set 'fileName | friendlyname'
 					this.Value = _hiData.Text + "| " + Drawer.GetMapText(DataService.Instance.LoadProcessMap(_hiData.Text));
 				}
+			}
+			else
+			{
+				this.Value = String.Empty;
 			}
 
 			//clean all old temp files
