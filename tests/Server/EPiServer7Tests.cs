@@ -228,11 +228,11 @@ namespace ProcessMap.Tests.Server
         }
 
         [Fact]
-        public void AValueWithoutAMapFile_ShowsNoMap()
+        public void AValueWithoutAMapFile_OrARemovedMap_ShowsNoMap()
         {
             ExampleSite b = Editor();
             string page = Copy(b);
-            foreach (string value in new[] { "missing.xml", "no-map" })
+            foreach (string value in new[] { "missing.xml", "no-map", " " })
             {
                 b.PostBack(Edit + page, new Dictionary<string, string> { { "Property_ProcessMap", value } }, "PublishButton");
                 Assert.Equal(200, b.Status);

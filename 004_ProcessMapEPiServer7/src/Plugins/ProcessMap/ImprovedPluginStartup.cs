@@ -111,7 +111,7 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
             foreach (PropertyData pd in contentEventArgs.Content.Property)
             {
                 var property = pd as PropertyProcessMap;
-                if (property != null && property.IsModified)
+                if (property != null && property.IsModified && !property.IsNull)
                 {
                     CoreDataService.Instance.GetProcessMapImageData(property.Value.ToString());
                 }
