@@ -48,14 +48,16 @@ namespace ProcessMap.EPiServerX.Common.Extensions.ProcessMapExtension
         public static string WebConfigPublishedVirtualDir => Setting("PublishedVirtualDir");
 
         /// <summary>
-        /// URL folder of the images of unpublished versions (no trailing "/").
+        /// URL folder of the images of unpublished versions (no trailing "/"): the web.config one if it is a folder of
+        /// the site, else ProcessMapData/Pending in the plug-in's folder.
         /// </summary>
-        public static string PendingVirtualDir => WebConfigPendingVirtualDir ?? ProcessMapExtensionVirtualDir + "ProcessMapData/Pending";
+        public static string PendingVirtualDir => IsSiteFolder(WebConfigPendingVirtualDir) ? WebConfigPendingVirtualDir : ProcessMapExtensionVirtualDir + "ProcessMapData/Pending";
 
         /// <summary>
-        /// URL folder of the images of published versions (no trailing "/").
+        /// URL folder of the images of published versions (no trailing "/"): the web.config one if it is a folder of
+        /// the site, else ProcessMapData/Published in the plug-in's folder.
         /// </summary>
-        public static string PublishedVirtualDir => WebConfigPublishedVirtualDir ?? ProcessMapExtensionVirtualDir + "ProcessMapData/Published";
+        public static string PublishedVirtualDir => IsSiteFolder(WebConfigPublishedVirtualDir) ? WebConfigPublishedVirtualDir : ProcessMapExtensionVirtualDir + "ProcessMapData/Published";
 
         /// <summary>
         /// The web.config folder if it exists, else ProcessMapData/Pending in the plug-in's folder.
@@ -98,9 +100,16 @@ namespace ProcessMap.EPiServerX.Common.Extensions.ProcessMapExtension
         /// <summary>
         /// The physical path of a folder in the plug-in's folder, found from ApplicationPath.
         /// </summary>
-        private static string MapPath(string folder)
+        private static string MapPath(string folder) => PhysicalPath(ProcessMapExtensionVirtualDir + folder);
+
+        private static bool IsSiteFolder(string virtualDir) => virtualDir != null && Directory.Exists(PhysicalPath(virtualDir));
+
+        /// <summary>
+        /// The physical path of a URL path of the site, found from ApplicationPath.
+        /// </summary>
+        private static string PhysicalPath(string virtualPath)
         {
-            string root = ApplicationVirtualDir ?? "/", virtualPath = ProcessMapExtensionVirtualDir + folder;
+            string root = ApplicationVirtualDir ?? "/";
             string relative = virtualPath.StartsWith(root) ? virtualPath.Substring(root.Length) : virtualPath.TrimStart('/');
             return Path.Combine(ApplicationPath ?? "", relative.Replace('/', Path.DirectorySeparatorChar));
         }
