@@ -117,13 +117,17 @@ namespace ProcessMap.Tests.Server
         }
 
         [Fact]
-        public void Copy_GivesTheCopysMapItsOwnFile()
+        public void Copy_GivesTheCopysMapItsOwnFile_WhichDeletingTheCopyDeletesAlone()
         {
-            string value = Stored(Editor().PostBack(Edit + 3, null, "CopyButton"));
+            ExampleSite b = Editor();
+            string value = Stored(b.PostBack(Edit + 3, null, "CopyButton"));
             string file = value.Substring(0, value.IndexOf('|'));
             Assert.NotEqual("order.xml", file);
             Assert.Contains("Order received", value);
             Assert.Equal(File.ReadAllText(_xml + "order.xml"), File.ReadAllText(_xml + file));
+            b.PostBack(b.Address.PathAndQuery, null, "DeleteButton");
+            Assert.False(File.Exists(_xml + file));
+            Assert.True(File.Exists(_xml + "order.xml"));
         }
 
         [Fact]

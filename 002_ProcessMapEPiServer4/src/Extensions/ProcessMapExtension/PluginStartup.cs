@@ -292,11 +292,11 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
                 {
                     if (pageData.CheckPublishedStatus(PagePublishedStatus.Published))
                     {
-                        EPiServer.Global.EPDataFactory.Save(pageData, EPiServer.DataAccess.SaveAction.Publish);
+                        EPiServer.Global.EPDataFactory.Save(pageData, EPiServer.DataAccess.SaveAction.Publish | EPiServer.DataAccess.SaveAction.ForceCurrentVersion);
                     }
                     else
                     {
-                        EPiServer.Global.EPDataFactory.Save(pageData, EPiServer.DataAccess.SaveAction.Save);
+                        EPiServer.Global.EPDataFactory.Save(pageData, EPiServer.DataAccess.SaveAction.Save | EPiServer.DataAccess.SaveAction.ForceCurrentVersion);
                     }
                 }
             }

@@ -236,7 +236,7 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension
 				if(e.Page == null)
 				{
 					// A null Page is taken as a copy. The copy still points at the source page's
-					// map files, so each map is duplicated and the copy is saved as a new version.
+					// map files, so each map is duplicated and the copy is saved onto its current version.
 					Log.Debug("ProcessMap_OnCreatedPage - e.Page == null, This page is most likely copied");
 					var newPage = DataFactory.Instance.GetPage(e.PageLink);
 
@@ -298,11 +298,11 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension
 						// publishing.
 						if(newPage.CheckPublishedStatus(PagePublishedStatus.Published))
 						{
-							DataFactory.Instance.Save(newPage, EPiServer.DataAccess.SaveAction.Publish | EPiServer.DataAccess.SaveAction.ForceNewVersion);
+							DataFactory.Instance.Save(newPage, EPiServer.DataAccess.SaveAction.Publish | EPiServer.DataAccess.SaveAction.ForceCurrentVersion);
 						}
 						else
 						{
-							DataFactory.Instance.Save(newPage, EPiServer.DataAccess.SaveAction.Save | EPiServer.DataAccess.SaveAction.ForceNewVersion);
+							DataFactory.Instance.Save(newPage, EPiServer.DataAccess.SaveAction.Save | EPiServer.DataAccess.SaveAction.ForceCurrentVersion);
 						}
 					}
 				}

@@ -264,9 +264,9 @@ namespace ProcessMap.EPiServerCMS.Extensions.ProcessMapExtension
 				if (isUpdated)
 				{
 					if (objPage.CheckPublishedStatus(PagePublishedStatus.PublishedIgnoreDates))
-						DataFactory.Instance.Save(objPage, EPiServer.DataAccess.SaveAction.Publish | EPiServer.DataAccess.SaveAction.ForceNewVersion);
+						DataFactory.Instance.Save(objPage, EPiServer.DataAccess.SaveAction.Publish | EPiServer.DataAccess.SaveAction.ForceCurrentVersion);
 					else
-						DataFactory.Instance.Save(objPage, EPiServer.DataAccess.SaveAction.Save | EPiServer.DataAccess.SaveAction.ForceNewVersion);
+						DataFactory.Instance.Save(objPage, EPiServer.DataAccess.SaveAction.Save | EPiServer.DataAccess.SaveAction.ForceCurrentVersion);
 				}
 			}
 		}
