@@ -29,13 +29,16 @@ namespace ProcessMap.Tests.Server
         }
 
         [Fact]
-        public void Save_NameOutsideTheDataFolder_FailsValidation()
+        public void Save_NameOutsideTheDataFolder_FailsValidation_TheDeletedEmptyBoxRemovesTheMap()
         {
             File.WriteAllText(Data + "outside.xml", "<ProcessMap />");
-            string html = Save(3, "../outside.xml");
+            string html = Save(6, "../outside.xml");
             Assert.Contains("The value of ProcessMap is not valid.", html);
-            Assert.Equal("order.xml| Order received In stock? Deliver Quality check", Stored(html));
+            Assert.Equal("inspection.xml| Checklist Passed? Back to order", Stored(html));
             Assert.True(File.Exists(Data + "outside.xml"));
+            ExampleSite b = Editor();
+            Assert.Equal("", Stored(b.PostBack(Edit + 6, new Dictionary<string, string> { { "ProcessMap", "" } }, "PublishButton")));
+            Assert.DoesNotContain("<img", b.Get("/Page.aspx?id=6"));
         }
     }
 
@@ -96,12 +99,16 @@ namespace ProcessMap.Tests.Server
         }
 
         [Fact]
-        public void Copy_GivesTheCopysMapItsOwnFile()
+        public void Copy_GivesTheCopysMapItsOwnFile_WhichDeletingTheCopyDeletesAlone()
         {
-            string value = Stored(Editor().PostBack(Edit + 3, null, "CopyButton")), file = value.Split('|')[0];
+            ExampleSite b = Editor();
+            string value = Stored(b.PostBack(Edit + 3, null, "CopyButton")), file = value.Split('|')[0];
             Assert.NotEqual("order.xml", file);
             Assert.Contains("Order received", value);
             Assert.Equal(File.ReadAllText(Xml + "order.xml"), File.ReadAllText(Xml + file));
+            b.PostBack(b.Address.PathAndQuery, null, "DeleteButton");
+            Assert.False(File.Exists(Xml + file));
+            Assert.True(File.Exists(Xml + "order.xml"));
         }
 
         [Fact]
@@ -172,15 +179,17 @@ namespace ProcessMap.Tests.Server
         public void CheckFilePaths_ReportsAMissingWebConfigFolder_AcceptsAnExistingOne()
         {
             string config = File.ReadAllText(Site.Folder + "/web.config");
-            Func<string, string, string> adminWith = (xmlDataPath, expected) =>
+            Action<string, string, string> adminWith = (key, path, expected) =>
             {
-                File.WriteAllText(Site.Folder + "/web.config", config.Replace("<appSettings>", "<appSettings><add key=\"XMLDataPath\" value=\"" + xmlDataPath + "\" />"));
-                return ExampleSite.WhenItShows(Editor, Admin, expected);
+                File.WriteAllText(Site.Folder + "/web.config", config.Replace("<appSettings>", "<appSettings><add key=\"" + key + "\" value=\"" + path + "\" />"));
+                Assert.Contains("File paths: " + expected, ExampleSite.WhenItShows(Editor, Admin, "File paths: " + expected));
             };
             try
             {
-                Assert.Contains("File paths: The XMLDataPath folder of web.config does not exist;", adminWith("/nonexistent", "File paths: The"));
-                Assert.Contains("File paths: OK", adminWith(Xml.TrimEnd('/'), "File paths: OK"));
+                adminWith("XMLDataPath", "/nonexistent", "The XMLDataPath folder of web.config does not exist;");
+                adminWith("XMLDataPath", Xml.TrimEnd('/'), "OK");
+                adminWith("PublishedVirtualDir", "/no-such-dir", "The PublishedVirtualDir of web.config does not match the published folder.");
+                adminWith("PublishedVirtualDir", Ext + "ProcessMapData/Published", "OK");
             }
             finally
             {
