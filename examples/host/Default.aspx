@@ -33,7 +33,7 @@
         {
             var first = DataFactory.Instance.GetChildren(CurrentPageLink).FirstOrDefault() ?? CurrentPage;
             return ResolveUrl("~/ui/edit/LinkEditor.aspx?url=" + HttpUtility.UrlEncode(first.LinkURL) + "&epiPageId=" + first.PageLink.ID
-                + "&epiParentPageId=" + first.ParentLink.ID + "&cookieName=LinkEditorOpener&cookieValue=start");
+                + "&epiParentPageId=" + first.ParentLink.ID);
         }
     }
 

@@ -157,7 +157,10 @@ namespace ProcessMap.Tests.Server
             string html = b.Get(tab + HttpUtility.UrlEncode("/templates/PageProcessMap.aspx?id=3"));
             Assert.Contains("<legend>EPiServer</legend>", html);
             Assert.Contains("'Order process [3]';EPiServerBrowser_ValueInput('/templates/PageProcessMap.aspx?id=3')", html);
-            Assert.Equal("start", b.Cookies.GetCookies(new Uri(ExampleSite.Url))["LinkEditorOpener"].Value);
+            Assert.Null(b.Cookies.GetCookies(new Uri(ExampleSite.Url))["LinkEditorOpener"]);
+            string login = Editor().Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value;
+            b.Get("/ui/edit/LinkEditor.aspx?cookieName=.EPiServerLogin&cookieValue=" + HttpUtility.UrlEncode(login) + "&url=%2Fdoc.pdf");
+            Assert.Equal(login, b.Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value);
             Assert.Contains("getElementById('uploadTargetInput').value = '/doc.pdf'", b.Get(tab + "%2Fdoc.pdf"));
             string frame = Ext + "BeldaviaLinkEditor/LinkEditorActionFrame.aspx?pageid=5&pagelang=sv&callbackfunction=";
             Assert.Contains("callback( '/templates/PageProcessMapR2.aspx?id=5&epslanguage=sv' )", b.Get(frame + "EPiServerBrowser_ValueInput"));

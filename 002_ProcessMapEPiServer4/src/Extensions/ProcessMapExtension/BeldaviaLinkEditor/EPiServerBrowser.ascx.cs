@@ -112,7 +112,9 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension.BeldaviaLinkEdito
         {
             HttpCookie cookie = new HttpCookie(Request.QueryString["cookieName"], Request.QueryString["cookieValue"]);
             cookie.Expires = DateTime.Now.AddHours(4);
-            Response.Cookies.Add(cookie);
+            // Only the forms sign-in cookie that the launch URL hands on is set, no other cookie of the site.
+            if (cookie.Name == FormsAuthentication.FormsCookieName)
+                Response.Cookies.Add(cookie);
 
             // URL passed in according to plugin spec
             String url = Request.QueryString["url"];

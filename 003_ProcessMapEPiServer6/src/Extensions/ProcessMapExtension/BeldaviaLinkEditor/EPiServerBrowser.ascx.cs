@@ -1,5 +1,6 @@
 using System;
 using System.Web;
+using System.Web.Security;
 using System.Web.UI;
 using EPiServer;
 using EPiServer.Configuration;
@@ -106,10 +107,11 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension.BeldaviaLinkEdito
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            // Create the Cookie to keep track of the window opener.
+            // Sets the forms sign-in cookie that the launch URL hands on, and no other cookie of the site.
             var setCookie = new HttpCookie(Request.QueryString["cookieName"], Request.QueryString["cookieValue"]);
             setCookie.Expires = DateTime.Now.AddHours(4);
-            Response.Cookies.Add(setCookie);
+            if (setCookie.Name == FormsAuthentication.FormsCookieName)
+                Response.Cookies.Add(setCookie);
 
             var pluginInstance = new EPiServerBeldaviaLinkEditorPlugin();
             var receivedUrl = Request.QueryString["url"];

@@ -1,5 +1,6 @@
 using System;
 using System.Web;
+using System.Web.Security;
 using System.Web.UI;
 using EPiServer;
 using EPiServer.Configuration;
@@ -106,7 +107,9 @@ namespace ProcessMap.EPiServerCMS.Extensions.ProcessMapExtension.BeldaviaLinkEdi
 		{
 			HttpCookie sso = new HttpCookie(Request.QueryString["cookieName"], Request.QueryString["cookieValue"]);
 			sso.Expires = DateTime.Now.AddHours(4);
-			Response.Cookies.Add(sso);
+			// Only the forms sign-in cookie that the launch URL hands on is set, no other cookie of the site.
+			if (sso.Name == FormsAuthentication.FormsCookieName)
+				Response.Cookies.Add(sso);
 			string value = Request.QueryString["url"];
 			if (!new EPiServerBeldaviaLinkEditorPlugin().ValidateURL(value))
 				return;
