@@ -210,7 +210,9 @@ namespace ProcessMap.Tests.Server
             EPiServer6Tests.Soap(b, "Ping", "", "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("editor:editor" + Site.Version)));
             Assert.Equal(200, b.Status);
             b = Editor();
-            Assert.Contains("<PageName>Kvalitetshandbok</PageName><FileName>quality-sv.xml</FileName><BreadCrumb>ProcessMap example site", EPiServer6Tests.Soap(b, "GetPageCollection"));
+            string pages = EPiServer6Tests.Soap(b, "GetPageCollection");
+            Assert.Contains("<PageName>Kvalitetshandbok</PageName><FileName>quality-sv.xml</FileName><BreadCrumb>ProcessMap example site", pages);
+            Assert.Matches("<PageName>Inspektion</PageName><FileName>inspection.xml</FileName><BreadCrumb>ProcessMap example site [^<]+/Kvalitetshandbok/</BreadCrumb>", pages);
             Assert.Contains("<string>en</string><string>sv</string>", EPiServer6Tests.Soap(b, "GetAllLanguages"));
         }
 

@@ -85,6 +85,7 @@ namespace ProcessMap.EPiServer4.Core
 
 			while (parentReference != PageReference.EmptyReference && parentReference != EPConfig.RootPage)
 			{
+				currentPage = null;
 				PageDataCollection pdc = EPDataFactory.GetLanguageBranches(parentReference);
 				foreach (PageData pd in pdc)
 				{
@@ -96,8 +97,6 @@ namespace ProcessMap.EPiServer4.Core
 					}
 				}
 					
-				// currentPage is not reset per step, so after the first match later ancestors keep
-				// the earlier page unless the check runs again.
 				if (currentPage == null)
 				{
 					currentPage = EPDataFactory.GetPage(parentReference);
@@ -269,6 +268,8 @@ namespace ProcessMap.EPiServer4.Core
 				processMapPath = ProcessMapExtension.BaseEPiUtil.PublishedPath;
 				virtualDirectory = ProcessMapExtension.BaseEPiUtil.PublishedVirtualDir;
 			}
+            if (!identifier.Contains(".xml"))
+                return null;
             //build the file names
             String namePrefix = identifier.Substring(0, identifier.IndexOf(".xml"));
 			var htmlFileName = namePrefix + ".html";
