@@ -104,7 +104,7 @@ namespace ProcessMap.Tests.Server
             ExampleSite b = Editor();
             string value = Stored(b.PostBack(Edit + 3, null, "CopyButton")), file = value.Split('|')[0];
             Assert.NotEqual("order.xml", file);
-            Assert.Contains("Order received", value);
+            Assert.Equal(file + "| Order received In stock? Deliver Quality check", value);
             Assert.Equal(File.ReadAllText(Xml + "order.xml"), File.ReadAllText(Xml + file));
             b.PostBack(b.Address.PathAndQuery, null, "DeleteButton");
             Assert.False(File.Exists(Xml + file));

@@ -154,6 +154,7 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
                 // register events
                 EPiServer.Global.EPDataFactory.DeletingPage += ProcessMap_OnDeletingPage;
                 EPiServer.Global.EPDataFactory.CreatedPage += ProcessMap_OnCreatedPage;
+                _eventsAreSet = true;
 
                 // This is the physical application path; we can get it from HttpRuntime. The assumption is that we are in a /<something> folder below
                 BaseEPiUtil.ApplicationVirtualDir = UriUtil.EnsureSlashAtEnd(objApp.Context.Request.ApplicationPath);
@@ -279,7 +280,7 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
                             {
                                 string newLname = DataService.Instance.SaveProcessMap(null, DataService.Instance.LoadProcessMap(lname));
 
-                                pageData.Property[pi].Value = newLname + "| " + displayText;
+                                pageData.Property[pi].Value = newLname + displayText;
                                 epixChanged = true;
                             }
                         }

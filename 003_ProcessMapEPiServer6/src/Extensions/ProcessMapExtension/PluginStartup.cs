@@ -285,7 +285,7 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension
 							if(!string.IsNullOrEmpty(val) && val.ToLower().EndsWith(".xml"))
 							{
 								var newFileName = DataService.Instance.SaveProcessMap(null, DataService.Instance.LoadProcessMap(val));
-								pd.Value = newFileName + "| " + anchor;
+								pd.Value = newFileName + anchor;
 
 								setNewValue = true;
 							}

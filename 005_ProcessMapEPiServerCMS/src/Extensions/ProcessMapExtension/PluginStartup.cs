@@ -255,7 +255,7 @@ namespace ProcessMap.EPiServerCMS.Extensions.ProcessMapExtension
 								if (fileName.ToLower().EndsWith(".xml"))
 								{
 									string newProcessMap = DataService.Instance.SaveProcessMap(null, DataService.Instance.LoadProcessMap(fileName));
-									objPage.Property[i].Value = newProcessMap + "| " + extraString;
+									objPage.Property[i].Value = newProcessMap + extraString;
 									isUpdated = true;
 								}
 						}
