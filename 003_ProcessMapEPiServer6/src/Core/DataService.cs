@@ -96,7 +96,7 @@ namespace ProcessMap.EPiServer6.Core
                 }
                 else
                 {
-                    return Settings.Instance.SiteUrl.AbsoluteUri + "/Extensions/ProcessMapExtension";
+                    return Settings.Instance.SiteUrl.AbsoluteUri.TrimEnd('/') + "/Extensions/ProcessMapExtension";
                 }
             }
         }

@@ -59,7 +59,7 @@ namespace ProcessMap.EPiServerCMS.Property
 		{
 			get
 			{
-				return GetType();
+				return typeof(string);
 			}
 		}
 
