@@ -26,7 +26,7 @@ namespace ProcessMap.EPiServer7
             string tbody = "";
             while (results != null)
             {
-                tbody += String.Format("<tr><td>{0}</td><td>{1}</td></tr>", results.Id, results.Title);
+                tbody += String.Format("<tr><td>{0}</td><td>{1}</td></tr>", HttpUtility.HtmlEncode(results.Id), HttpUtility.HtmlEncode(results.Title));
                 results = results.Parent;
             }
             this.tbody.InnerHtml = tbody;

@@ -98,11 +98,13 @@ namespace ProcessMap.Tests.Server
             ExampleSite b = Editor();
             string temp = ItemName(LaunchUrl(b)), file = temp.Substring("temp__".Length);
             Soap(b, "SaveProcessMap", "<identifier>" + temp + "</identifier><xmlDefinition>" + HttpUtility.HtmlEncode(
-                "<ProcessMap><Item Id=\"1\" X=\"1\" Y=\"1\">Pick|ed</Item><Item Id=\"2\" X=\"50\" Y=\"1\">Packed</Item></ProcessMap>") + "</xmlDefinition>");
+                "<ProcessMap><Item Id=\"1\" X=\"1\" Y=\"1\">Pick|ed</Item><Item Id=\"2\" X=\"50\" Y=\"1\">Packed &amp; sent</Item></ProcessMap>") + "</xmlDefinition>");
             Assert.Contains("<td class=\"stored\">" + file + "</td>", b.PostBack(Edit + 4, new Dictionary<string, string> { { "Property_ProcessMap", temp } }, "SaveButton"));
             Assert.False(File.Exists(_xml + temp));
             Assert.True(File.Exists(_data + "Published/" + file.Replace(".xml", ".png")));
-            Assert.Equal(new[] { file + " Picked Packed", "4 Delivery process", Site }, Rows(b.Get("/SearchTest.aspx?search=Picked")));
+            string found = b.Get("/SearchTest.aspx?search=Picked");
+            Assert.Contains("<td>Picked Packed &amp; sent</td>", found);
+            Assert.Equal(new[] { file + " Picked Packed & sent", "4 Delivery process", Site }, Rows(found));
         }
 
         [Fact]

@@ -250,7 +250,7 @@ namespace ProcessMap.EPiServer7.Core
                     }
                     url = url.Substring(2)
                         .Insert(0, culture + "/")
-                        .Insert(0, HttpContext.Current.Request.ApplicationPath);
+                        .Insert(0, VirtualPathUtility.AppendTrailingSlash(HttpContext.Current.Request.ApplicationPath));
                 }
                 return url;
             }
@@ -262,7 +262,7 @@ namespace ProcessMap.EPiServer7.Core
             var permanentUrl = PermanentLinkUtility.GetPermanentLinkUrl(content.ContentGuid, string.Empty).ToString();
             if (!string.IsNullOrEmpty(permanentUrl) && permanentUrl.StartsWith("~/"))
             {
-                permanentUrl = HttpContext.Current.Request.ApplicationPath + permanentUrl.Substring(2);
+                permanentUrl = VirtualPathUtility.AppendTrailingSlash(HttpContext.Current.Request.ApplicationPath) + permanentUrl.Substring(2);
                 permanentUrl = new UrlBuilder(permanentUrl) {QueryLanguage = language}.ToString();
             }
             return permanentUrl;

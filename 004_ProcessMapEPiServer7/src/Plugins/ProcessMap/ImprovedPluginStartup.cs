@@ -60,7 +60,7 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
 
 			if (RouteTable.Routes != null)
 			{
-				using (RouteTable.Routes.GetReadLock())
+				using (RouteTable.Routes.GetWriteLock())
 				{
 					// Inserted at index 0 so that a request for processmapimage.axd at any path
 					// depth stops routing before any other route can claim it.
@@ -126,6 +126,7 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
 			DataFactory.Instance.CreatedPage -= ProcessMap_OnCreatedPage;
 			DataFactory.Instance.CreatingPage -= ProcessMap_OnCreatingPage;
 			DataFactory.Instance.SavedPage -= ProcessMap_OnSavedPage;
+			DataFactory.Instance.SavedContent -= InstanceOnSavedContent;
 		}
 
 		private void ProcessMap_OnSavedPage(object sender, PageEventArgs e)
@@ -177,7 +178,7 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
 				// From here the property holds the final file name plus keywords, no longer a temp
 				// file name.
 				pd.Value = GetKeyWordsFromMap(propValue);
-				CoreDataService.Instance.GetProcessMapImageData(value);
+				CoreDataService.Instance.GetProcessMapImageData(propValue);
 				return true;
 			}
 
