@@ -112,12 +112,12 @@ namespace ProcessMap.Client
 
                 StringBuilder builder = new StringBuilder();
                 // The string is rebuilt on every read from every launch parameter. Values are
-                // appended as stored, i.e. already decoded by ParseQueryString. E.g.
+                // URL-encoded again after ParseQueryString decoded them. E.g.
                 // language=sv-SE and anchors=top give "language=sv-SE&anchors=top". No parameters
                 // give "".
                 foreach (string key in parameters.AllKeys)
                 {
-                    builder.AppendFormat("{0}={1}&", key, QueryStringParameters[key]);
+                    builder.AppendFormat("{0}={1}&", key, HttpUtility.UrlEncode(QueryStringParameters[key]));
                 }
                 // Removes only the separator left after the last pair.
                 _customParameters = builder.ToString().TrimEnd('&');

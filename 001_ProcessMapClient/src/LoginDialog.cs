@@ -69,12 +69,14 @@ namespace ProcessMap.Client
         public static ICredentials PromptUserForCredentials(string serverName)
         {
             // The constructor is private, so this method is the only way to show the dialog.
-            LoginDialog dialog = new LoginDialog { ServerName = serverName };
-            // Only OK returns credentials. Cancel or the close box return null, which
-            // SetupAuthentication treats as giving up.
-            if (dialog.ShowDialog() == DialogResult.OK)
+            using (LoginDialog dialog = new LoginDialog { ServerName = serverName })
             {
-                return dialog.Credentials;
+                // Only OK returns credentials. Cancel or the close box return null, which
+                // SetupAuthentication treats as giving up.
+                if (dialog.ShowDialog() == DialogResult.OK)
+                {
+                    return dialog.Credentials;
+                }
             }
 
             return null;

@@ -31,7 +31,7 @@ namespace ProcessMap.Tests.Client
             Assert.Equal("sv-SE", Thread.CurrentThread.CurrentUICulture.Name);
             Assert.Equal(NowhereUrl, DataFactory.ProcessMapBasePath);
             Assert.Equal(12, ClientApplication.PageId);
-            Assert.Equal("serverUrl=" + NowhereUrl + "&language=sv-SE&epiPageId=12&anchors=top,middle", ClientApplication.CustomParameters);
+            Assert.Equal("serverUrl=" + HttpUtility.UrlEncode(NowhereUrl) + "&language=sv-SE&epiPageId=12&anchors=top%2cmiddle", ClientApplication.CustomParameters);
         }
 
         [Fact]
