@@ -159,10 +159,7 @@ namespace ProcessMap.Tests.Server
             Assert.Contains("<legend>EPiServer</legend>", b.Get(tab + "%2FPage.aspx%3Fid%3D3"));
             Assert.Contains("('episerverPageNameTarget').value = 'Order process [3]';EPiServerBrowser_ValueInput(", b.Get(tab + "%2FPage.aspx%3Fid%3D3"));
             Assert.Contains("getElementById('uploadTargetInput').value = '/doc.pdf'", b.Get(tab + "%2Fdoc.pdf"));
-            Assert.Null(b.Cookies.GetCookies(new Uri(ExampleSite.Url))["LinkEditorOpener"]);
-            string login = Editor().Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value;
-            b.Get("/ui/edit/LinkEditor.aspx?cookieName=.EPiServerLogin&cookieValue=" + HttpUtility.UrlEncode(login) + "&url=%2Fdoc.pdf");
-            Assert.Equal(login, b.Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value);
+            EPiServer6Tests.AssertTabSetsOnlyTheSignInCookie(b, Editor());
         }
 
         [Fact]

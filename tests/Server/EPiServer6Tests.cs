@@ -46,6 +46,15 @@ namespace ProcessMap.Tests.Server
                 + operation + " xmlns=\"urn:ProcessMap\">" + args + "</" + operation + "></soap:Body></soap:Envelope>", "text/xml; charset=utf-8",
                 headers.Concat(new[] { "SOAPAction: \"urn:ProcessMap/" + operation + "\"" }).ToArray());
 
+        /// <summary>The link editor tab that b opened set no cookie but the forms sign-in cookie it is handed (here other's).</summary>
+        public static void AssertTabSetsOnlyTheSignInCookie(ExampleSite b, ExampleSite other)
+        {
+            Assert.Null(b.Cookies.GetCookies(new Uri(ExampleSite.Url))["LinkEditorOpener"]);
+            string login = other.Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value;
+            b.Get("/ui/edit/LinkEditor.aspx?cookieName=.EPiServerLogin&cookieValue=" + HttpUtility.UrlEncode(login) + "&url=%2Fdoc.pdf");
+            Assert.Equal(login, b.Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value);
+        }
+
         [Fact]
         public void StartUp_CopiesSymbolFilesAndDocumentTypeImagesIntoTemplateFolder()
         {
@@ -157,10 +166,7 @@ namespace ProcessMap.Tests.Server
             string html = b.Get(tab + HttpUtility.UrlEncode("/templates/PageProcessMap.aspx?id=3"));
             Assert.Contains("<legend>EPiServer</legend>", html);
             Assert.Contains("'Order process [3]';EPiServerBrowser_ValueInput('/templates/PageProcessMap.aspx?id=3')", html);
-            Assert.Null(b.Cookies.GetCookies(new Uri(ExampleSite.Url))["LinkEditorOpener"]);
-            string login = Editor().Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value;
-            b.Get("/ui/edit/LinkEditor.aspx?cookieName=.EPiServerLogin&cookieValue=" + HttpUtility.UrlEncode(login) + "&url=%2Fdoc.pdf");
-            Assert.Equal(login, b.Cookies.GetCookies(new Uri(ExampleSite.Url))[".EPiServerLogin"].Value);
+            AssertTabSetsOnlyTheSignInCookie(b, Editor());
             Assert.Contains("getElementById('uploadTargetInput').value = '/doc.pdf'", b.Get(tab + "%2Fdoc.pdf"));
             string frame = Ext + "BeldaviaLinkEditor/LinkEditorActionFrame.aspx?pageid=5&pagelang=sv&callbackfunction=";
             Assert.Contains("callback( '/templates/PageProcessMapR2.aspx?id=5&epslanguage=sv' )", b.Get(frame + "EPiServerBrowser_ValueInput"));
