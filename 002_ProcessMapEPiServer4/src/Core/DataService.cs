@@ -35,13 +35,13 @@ namespace ProcessMap.EPiServer4.Core
 		/// <summary>
 		///  Data collector for the properties
 		/// </summary>
-		private Dictionary<Int32, PmPageTypes> _getProcessMapPagetypes;
+		private Dictionary<Int32, PmPageType> _processMapPageTypes;
 
-		private class PmPageTypes{
+		private class PmPageType{
 
 			private readonly List<String> _pdNames = new List<String>();
 
-			public PmPageTypes(Int32 id)
+			public PmPageType(Int32 id)
 			{
 				PageTypeId = id;
 			}
@@ -172,29 +172,29 @@ namespace ProcessMap.EPiServer4.Core
 
 		public override ProcessMapPage[] GetPageCollection()
         {
-			var pmPagesDic = GetProcessMapPagetypes();
+			var pmPageTypes = GetProcessMapPagetypes();
 
 			// With no page types using the property there is nothing to search.
-			if (pmPagesDic.Count == 0)
+			if (pmPageTypes.Count == 0)
 				return new ProcessMapPage[0];
 
 			var retVal = new List<ProcessMapPage>();
-			var pc = new PropertyCriteriaCollection();
+			var criteria = new PropertyCriteriaCollection();
 
-			foreach (var pmPage in pmPagesDic.Values)
+			foreach (var pmPageType in pmPageTypes.Values)
 			{
 				// Criteria are optional, so a page matching any listed page type is returned.
-				pc.Add(new PropertyCriteria()
+				criteria.Add(new PropertyCriteria()
 				{
 					Condition = CompareCondition.Equal,
 					Name = "PageTypeID",
 					Type = PropertyDataType.PageType,
-					Value = string.Format("{0}", pmPage.PageTypeId),
+					Value = string.Format("{0}", pmPageType.PageTypeId),
 					Required = false
 				});
 			}
 
-            var result = EPDataFactory.FindPagesWithCriteria(EPConfig.StartPage, pc);
+            var result = EPDataFactory.FindPagesWithCriteria(EPConfig.StartPage, criteria);
 			
             foreach (PageData pageData in result)
 			{
@@ -204,8 +204,8 @@ namespace ProcessMap.EPiServer4.Core
 					// Language versions awaiting publication are skipped.
 					if (!pageLanguageData.PendingPublish)
 					{
-						if ( ! pmPagesDic.ContainsKey(pageLanguageData.PageTypeID) ) continue;
-						foreach (var pdName in pmPagesDic[pageLanguageData.PageTypeID].PageDefinitionNames)
+						if ( ! pmPageTypes.ContainsKey(pageLanguageData.PageTypeID) ) continue;
+						foreach (var pdName in pmPageTypes[pageLanguageData.PageTypeID].PageDefinitionNames)
 						{
 							var propertyData = pageLanguageData.Property[pdName];
 							var propertyValue = propertyData?.Value as String;
@@ -357,19 +357,19 @@ namespace ProcessMap.EPiServer4.Core
 		}
         
 
-		private Dictionary<Int32, PmPageTypes> GetProcessMapPagetypes()
+		private Dictionary<Int32, PmPageType> GetProcessMapPagetypes()
 		{
 			// The page type scan runs once per process; page types added later are not seen until
 			// restart.
-			if (_getProcessMapPagetypes == null)
+			if (_processMapPageTypes == null)
 			{
 				if (ProcessMapPropertyType == null)
 				{
 					// Not cached, so a missing property type is looked up again on each call.
-					return new Dictionary<Int32, PmPageTypes>();
+					return new Dictionary<Int32, PmPageType>();
 				}
 
-				var dic = new Dictionary<Int32, PmPageTypes>();
+				var dic = new Dictionary<Int32, PmPageType>();
 
 				foreach (PageType pageType in PageType.List())
 				{
@@ -379,7 +379,7 @@ namespace ProcessMap.EPiServer4.Core
 						{
 							if (!dic.ContainsKey(pageType.ID))
 							{
-								dic.Add(pageType.ID, new PmPageTypes(pageType.ID));
+								dic.Add(pageType.ID, new PmPageType(pageType.ID));
 							}
 
 							var pmPageType = dic[pageType.ID];
@@ -388,10 +388,10 @@ namespace ProcessMap.EPiServer4.Core
 					}
 				}
 
-				_getProcessMapPagetypes = dic;
+				_processMapPageTypes = dic;
 			}
 
-			return _getProcessMapPagetypes;
+			return _processMapPageTypes;
 		}
         
         
@@ -402,8 +402,7 @@ namespace ProcessMap.EPiServer4.Core
 			{
 				if (_processMapPropertyType == null)
 				{
-					Type propertyTypeToProxy = typeof(PropertyProcessMap);
-					var propertyDefinition = PageDefinitionType.Load(propertyTypeToProxy.FullName, "ProcessMap.EPiServer4");
+					var propertyDefinition = PageDefinitionType.Load(typeof(PropertyProcessMap).FullName, "ProcessMap.EPiServer4");
 					_processMapPropertyType = propertyDefinition?.Name;
 				}
 

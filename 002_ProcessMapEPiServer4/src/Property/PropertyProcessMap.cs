@@ -203,23 +203,23 @@ namespace ProcessMap.EPiServer4.Property
 			container.Controls.Add(_hiData);
 
 			//Process Map Editor (url, tracking,...)
-            PageBase pageData = (PageBase)container.Parent.Page;
-            PageData curentPage = pageData.CurrentPage;
+            PageBase page = (PageBase)container.Parent.Page;
+            PageData currentPage = page.CurrentPage;
             int horizontalLinePosition = 0;
-            if (curentPage.Property.Exists("ProcessMapHorizontalLinePosition"))
+            if (currentPage.Property.Exists("ProcessMapHorizontalLinePosition"))
             {
                 // A missing or non-numeric line position falls back to 0.
-                try { horizontalLinePosition = int.Parse(curentPage["ProcessMapHorizontalLinePosition"].ToString()); }
+                try { horizontalLinePosition = int.Parse(currentPage["ProcessMapHorizontalLinePosition"].ToString()); }
                 catch { }
             }
             int verticalLinePosition = 0;
-            if (curentPage.Property.Exists("ProcessMapVerticalLinePosition"))
+            if (currentPage.Property.Exists("ProcessMapVerticalLinePosition"))
             {
-                try { verticalLinePosition = int.Parse(curentPage["ProcessMapVerticalLinePosition"].ToString()); }
+                try { verticalLinePosition = int.Parse(currentPage["ProcessMapVerticalLinePosition"].ToString()); }
                 catch { }
             }
 
-			var url = PropertyProcessMapControlUtil.CreateProcessMapEditorUrl(pageData.CurrentPageLink.ID, pageData.CurrentPage.ParentLink.ID, GetFolderId(pageData), newIdentifier, verticalLinePosition, horizontalLinePosition, GetCurrentUserLanguage());
+			var url = PropertyProcessMapControlUtil.CreateProcessMapEditorUrl(page.CurrentPageLink.ID, page.CurrentPage.ParentLink.ID, GetFolderId(page), newIdentifier, verticalLinePosition, horizontalLinePosition, GetCurrentUserLanguage());
 
 
 			var licenseCheckSuccessfull = true;
@@ -364,14 +364,14 @@ namespace ProcessMap.EPiServer4.Property
 			return string.Equals(file.DirectoryName, dirPath, StringComparison.OrdinalIgnoreCase);
 		}
 
-		private Int32? GetFolderId(PageBase pageData)
+		private Int32? GetFolderId(PageBase page)
 		{
 			Int32? folderId = null;
-			if (pageData.CurrentPage.Property != null)
+			if (page.CurrentPage.Property != null)
 			{
-				if (pageData.CurrentPage.Property["PageFolderID"] is PropertyNumber PageFolderID)
-					if (PageFolderID.Value != null)
-						folderId = Beldavia.StringUtil.ToInt(PageFolderID.Value.ToString());
+				if (page.CurrentPage.Property["PageFolderID"] is PropertyNumber folderProperty)
+					if (folderProperty.Value != null)
+						folderId = Beldavia.StringUtil.ToInt(folderProperty.Value.ToString());
 			}
 
 			return folderId;

@@ -39,7 +39,7 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
         private static bool _filesAreCopied = false;
         private static bool _eventsAreSet = false;
 
-        public static bool EventsAreSet1
+        public static bool EventsAreSet
         {
             get { return _eventsAreSet; }
         }
@@ -257,7 +257,7 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
                 }
 
 
-                bool epixChanged = false;
+                bool valueChanged = false;
 
                 for (int pi = 0; pi < pageData.Property.Count; pi++)
                 {
@@ -265,23 +265,23 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
                     if (pageData.Property[pi].PageDefinitionID == pageDefID
                             && pageData.Property[pi].Value != null)
                     {
-                        string lname = pageData.Property[pi].Value.ToString();
+                        string fileName = pageData.Property[pi].Value.ToString();
                         string displayText = "";
 
-                        if (lname.Contains("|"))
+                        if (fileName.Contains("|"))
                         {
-                            displayText = lname.Substring(lname.IndexOf("|"));
-                            lname = lname.Substring(0, lname.IndexOf("|"));
+                            displayText = fileName.Substring(fileName.IndexOf("|"));
+                            fileName = fileName.Substring(0, fileName.IndexOf("|"));
                         }
 
-                        if (!String.IsNullOrEmpty(lname))
+                        if (!String.IsNullOrEmpty(fileName))
                         {
-                            if (lname.ToLower().EndsWith(".xml"))
+                            if (fileName.ToLower().EndsWith(".xml"))
                             {
-                                string newLname = DataService.Instance.SaveProcessMap(null, DataService.Instance.LoadProcessMap(lname));
+                                string newFileName = DataService.Instance.SaveProcessMap(null, DataService.Instance.LoadProcessMap(fileName));
 
-                                pageData.Property[pi].Value = newLname + displayText;
-                                epixChanged = true;
+                                pageData.Property[pi].Value = newFileName + displayText;
+                                valueChanged = true;
                             }
                         }
                     }
@@ -289,7 +289,7 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension
 
                 }
 
-                if (epixChanged)
+                if (valueChanged)
                 {
                     if (pageData.CheckPublishedStatus(PagePublishedStatus.Published))
                     {

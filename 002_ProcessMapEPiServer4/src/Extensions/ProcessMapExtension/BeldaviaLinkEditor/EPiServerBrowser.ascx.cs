@@ -134,22 +134,22 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension.BeldaviaLinkEdito
                     //EPiServer link
                     PageData pd = EPiServer.Global.EPDataFactory.GetPage(pageLink, AccessControlList.NoAccess);
 
-                    String nScript = "document.getElementById('targetRadioEPiServer').checked = true;";
-                    nScript += "document.getElementById('episerverPageNameTarget').value = '"
+                    String script = "document.getElementById('targetRadioEPiServer').checked = true;";
+                    script += "document.getElementById('episerverPageNameTarget').value = '"
                             + JsEncode(pd.PageName) + " [" + pageLink.ID + "]';";
-                    nScript += "EPiServerBrowser_ValueInput('" + JsEncode(url) + "');";
+                    script += "EPiServerBrowser_ValueInput('" + JsEncode(url) + "');";
 
                     ScriptManager.RegisterStartupScript(
-                        this, this.GetType(), "urlSetterScript", nScript, true);
+                        this, this.GetType(), "urlSetterScript", script, true);
                 }
                 else
                 {
-                    String nScript = "document.getElementById('targetRadioEPiServerBeldaviaLinkEditorPlugin2').checked = true;";
-                    nScript += "document.getElementById('uploadTargetInput').value = '"
+                    String script = "document.getElementById('targetRadioEPiServerBeldaviaLinkEditorPlugin2').checked = true;";
+                    script += "document.getElementById('uploadTargetInput').value = '"
                             + JsEncode(HttpUtility.UrlDecode(url)) + "';";
 
                     ScriptManager.RegisterStartupScript(
-                        this, this.GetType(), "urlSetterScript", nScript, true);
+                        this, this.GetType(), "urlSetterScript", script, true);
                 }
             }
         }

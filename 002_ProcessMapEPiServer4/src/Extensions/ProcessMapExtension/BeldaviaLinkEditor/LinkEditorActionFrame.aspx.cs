@@ -18,16 +18,16 @@ namespace ProcessMap.EPiServer4.Extensions.ProcessMapExtension.BeldaviaLinkEdito
         {
 
             // page id to look up url for
-            string pageidstring = Request["pageid"];
+            string pageId = Request["pageid"];
             // name of the js callback function
             string callback = Request["callbackfunction"];
             // page language of the current page
             string pageLanguage = Request["pagelang"];
             
-            if (pageidstring != null && callback != null)
+            if (pageId != null && callback != null)
             {
                 // get page info from EPiServer
-                PageReference linkedPageRef = new PageReference(int.Parse(pageidstring));
+                PageReference linkedPageRef = new PageReference(int.Parse(pageId));
                 PageData linkedPage = EPiServer.Global.EPDataFactory.GetPage(linkedPageRef);
 
                 string linkedPageURL = linkedPage.DetermineAutomaticURL(pageLanguage);
