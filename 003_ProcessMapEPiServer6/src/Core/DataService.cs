@@ -29,7 +29,7 @@ namespace ProcessMap.EPiServer6.Core
         private static readonly object              InstanceLock = new object();
         private static          DataService         _instance;
 
-        private Dictionary<int, PmPageTypes> _getProcessMapPagetypes;
+        private Dictionary<int, PmPageType> _processMapPageTypes;
 
         private string _processMapPropertyType;
 
@@ -109,15 +109,15 @@ namespace ProcessMap.EPiServer6.Core
             
             var resultList = new List<ProcessMapEditor.Data.V3.ProcessMapPage>();
             var critColl = new PropertyCriteriaCollection();
-            foreach( PmPageTypes pageTypesValue in pageTypes.Values )
+            foreach( PmPageType pageTypesValue in pageTypes.Values )
                 critColl.Add(new PropertyCriteria{Condition = EPiServer.Filters.CompareCondition.Equal, Name = "PageTypeID", Type = PropertyDataType.PageType, Value = String.Format("{0}", pageTypesValue.PageTypeId), Required = false});
 
             PageDataCollection pdc = EPiServer.DataFactory.Instance.FindPagesWithCriteria(PageReference.StartPage, critColl);
             
             foreach( PageData pd in pdc )
             {
-                PageDataCollection pd2 = EPiServer.DataFactory.Instance.GetLanguageBranches(pd.PageLink);
-                foreach( PageData p in pd2 )
+                PageDataCollection languageBranches = EPiServer.DataFactory.Instance.GetLanguageBranches(pd.PageLink);
+                foreach( PageData p in languageBranches )
                 {
                     if( p.PendingPublish || !pageTypes.ContainsKey( p.PageTypeID ) )
                         continue;
@@ -169,15 +169,15 @@ namespace ProcessMap.EPiServer6.Core
         /// Gets the list of PageTypes that contains a ProcessMapPropertyType property.
         /// </summary>
         /// <returns></returns>
-        private Dictionary<int, PmPageTypes> GetProcessMapPagetypes()
+        private Dictionary<int, PmPageType> GetProcessMapPagetypes()
         {
-            if (_getProcessMapPagetypes == null)
+            if (_processMapPageTypes == null)
             {
                 if (ProcessMapPropertyType == null)
                 {
-                    return new Dictionary<int, PmPageTypes>();
+                    return new Dictionary<int, PmPageType>();
                 }
-                Dictionary<int, PmPageTypes> dictionary = new Dictionary<int, PmPageTypes>();
+                Dictionary<int, PmPageType> dictionary = new Dictionary<int, PmPageType>();
                 foreach (PageType pageType in PageType.List())
                 {
                     foreach (PageDefinition pageDefinition in pageType.Definitions)
@@ -186,16 +186,16 @@ namespace ProcessMap.EPiServer6.Core
                         {
                             if (!dictionary.ContainsKey(pageType.ID))
                             {
-                                dictionary.Add(pageType.ID, new PmPageTypes(pageType.ID));
+                                dictionary.Add(pageType.ID, new PmPageType(pageType.ID));
                             }
-                            PmPageTypes pageTypesObj = dictionary[pageType.ID];
+                            PmPageType pageTypesObj = dictionary[pageType.ID];
                             pageTypesObj.PageDefinitionNames.Add(pageDefinition.Name);
                         }
                     }
                 }
-                _getProcessMapPagetypes = dictionary;
+                _processMapPageTypes = dictionary;
             }
-            return _getProcessMapPagetypes;
+            return _processMapPageTypes;
         }
 
         /// <summary>
@@ -216,13 +216,13 @@ namespace ProcessMap.EPiServer6.Core
         }
         #endregion
 
-        #region PmPageTypes class
+        #region PmPageType class
 
-        private class PmPageTypes
+        private class PmPageType
         {
             private readonly List<string> _pdNames = new List<string>();
 
-            public PmPageTypes(int id)
+            public PmPageType(int id)
             {
                 PageTypeId = id;
             }

@@ -94,19 +94,19 @@ namespace ProcessMap.EPiServer6.Property
 			_hiData = new TextBox { };
 			_hiData.Style.Add("display", "none");
 			_hiData.ID = Name;
-			string currentImage = HttpUtility.HtmlEncode(PropertyData.Value == null ? "" : PropertyData.ToString());
-			if(currentImage.Contains("|"))
-				currentImage = currentImage.Substring(0, currentImage.IndexOf("|"));
+			string currentFileName = HttpUtility.HtmlEncode(PropertyData.Value == null ? "" : PropertyData.ToString());
+			if(currentFileName.Contains("|"))
+				currentFileName = currentFileName.Substring(0, currentFileName.IndexOf("|"));
 			
 			string fileName;
 			var dir = new DirectoryInfo(DataService.Instance.ProcessMapXmlDataPath);
-			var currentImageFile = new FileInfo(dir.FullName + @"\" + currentImage);
+			var currentFile = new FileInfo(dir.FullName + @"\" + currentFileName);
 			// The stored file is read only if its path resolves inside the data folder and the
 			// file exists. Otherwise the editor starts from an empty map.
-			if(IsInsideFolder(dir.FullName, currentImageFile.FullName) && currentImageFile.Exists)
+			if(IsInsideFolder(dir.FullName, currentFile.FullName) && currentFile.Exists)
 			{
 				//Load the current file
-				StreamReader reader = currentImageFile.OpenText();
+				StreamReader reader = currentFile.OpenText();
 				// The editor works on a new copy, so the stored map is unchanged until the page is
 				// saved.
 				fileName = DataService.Instance.SaveProcessMap(null, reader.ReadToEnd());
@@ -118,23 +118,23 @@ namespace ProcessMap.EPiServer6.Property
 				fileName = DataService.Instance.SaveProcessMap(null, "");
 			}
 
-			var newImageFile = new FileInfo(dir.FullName + @"\" + fileName);
+			var newFile = new FileInfo(dir.FullName + @"\" + fileName);
 
 			// The "temp__" prefix marks the copy as unsaved. The saving-page handler strips it,
 			// and files left over for more than a day are deleted. It must match TempFilePrefix in
 			// ImprovedPluginStartup.
 			fileName = TempFilePrefix + fileName;
-			newImageFile.MoveTo(dir.FullName + @"\" + fileName);
+			newFile.MoveTo(dir.FullName + @"\" + fileName);
 
 			// The hidden box keeps the current file name until the editor is launched, when the
 			// script replaces it with the temp file name.
-			_hiData.Text = currentImage;
+			_hiData.Text = currentFileName;
 			Controls.Add(_hiData);
 
-			var pageData = (PageBase)Page;
+			var page = (PageBase)Page;
 
-			int? folderId = GetFolderId(pageData);
-			string url = PropertyProcessMapControlUtil.CreateProcessMapEditorUrl(pageData.CurrentPageLink.ID, pageData.CurrentPage.ParentLink.ID, folderId, fileName, VerticalLine, HorizontalLine, null);
+			int? folderId = GetFolderId(page);
+			string url = PropertyProcessMapControlUtil.CreateProcessMapEditorUrl(page.CurrentPageLink.ID, page.CurrentPage.ParentLink.ID, folderId, fileName, VerticalLine, HorizontalLine, null);
 
 			bool hasLicense = true;
 			string licenseErrorMessage = "";
@@ -186,7 +186,7 @@ namespace ProcessMap.EPiServer6.Property
 			Controls.Add(new LiteralControl(editButton));
 
 			string deleteButton = "&nbsp;<input type='button' value=\"" + LanguageManager.Instance.TranslateFallback("/ProcessMapExtension/Edit/Delete", "Delete") + "\" onclick=\"javascript:" + ClientID + "delete(this);\" ";
-			if(string.IsNullOrEmpty(currentImage.Trim()))
+			if(string.IsNullOrEmpty(currentFileName.Trim()))
 			{
 				deleteButton += " disabled=\"disabled\"";
 			}
@@ -221,12 +221,12 @@ namespace ProcessMap.EPiServer6.Property
 			return Path.GetFullPath(path).StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
 		}
 
-		private int? GetFolderId(PageBase pageData)
+		private int? GetFolderId(PageBase page)
 		{
 			int? folderId = null;
-			if(pageData.CurrentPage.Property != null)
+			if(page.CurrentPage.Property != null)
 			{
-				var folderProperty = pageData.CurrentPage.Property["PageFolderID"] as PropertyNumber;
+				var folderProperty = page.CurrentPage.Property["PageFolderID"] as PropertyNumber;
 				if(folderProperty != null && folderProperty.Value != null)
 				{
 					folderId = StringUtil.ToInt(folderProperty.Value.ToString());

@@ -240,22 +240,22 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension
 					Log.Debug("ProcessMap_OnCreatedPage - e.Page == null, This page is most likely copied");
 					var newPage = DataFactory.Instance.GetPage(e.PageLink);
 
-					int? pageDefinitionTypeId = null;
+					int? pageDefinitionId = null;
 
-					PageDefinitionCollection pdfCollection = PageDefinition.List(newPage.PageTypeID);
-					if(IsProcessMapPageType(pdfCollection))
+					PageDefinitionCollection pageDefinitions = PageDefinition.List(newPage.PageTypeID);
+					if(IsProcessMapPageType(pageDefinitions))
 					{
-						foreach(var pdf in pdfCollection)
+						foreach(var definition in pageDefinitions)
 						{
-							if(pdf.Type.Name == PropertyDefinition.Name)
+							if(definition.Type.Name == PropertyDefinition.Name)
 							{
-								pageDefinitionTypeId = pdf.ID;
+								pageDefinitionId = definition.ID;
 								break;
 							}
 						}
 					}
 
-					if(!pageDefinitionTypeId.HasValue) //no process map definition on page
+					if(!pageDefinitionId.HasValue) //no process map definition on page
 					{
 						return;
 					}
@@ -266,26 +266,26 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension
 					bool setNewValue = false;
 					foreach(PropertyData pd in newPage.Property)
 					{
-						if(pd.PageDefinitionID == pageDefinitionTypeId && pageDefinitionTypeId != null && pd.Value != null)
+						if(pd.PageDefinitionID == pageDefinitionId && pageDefinitionId != null && pd.Value != null)
 						{
 							//If the current property is a process map property and the value is not empty
 							//Copy the process map file to a new file
 
-							string val = pd.Value.ToString();
-							string anchor = "";
+							string fileName = pd.Value.ToString();
+							string mapText = "";
 
-							if(val.Contains("|"))
+							if(fileName.Contains("|"))
 							{
-								// anchor keeps everything from the first "|" on and is appended
+								// mapText keeps everything from the first "|" on and is appended
 								// after the new file name.
-								anchor = val.Substring(val.IndexOf("|"));
-								val = val.Substring(0, val.IndexOf("|"));
+								mapText = fileName.Substring(fileName.IndexOf("|"));
+								fileName = fileName.Substring(0, fileName.IndexOf("|"));
 							}
 
-							if(!string.IsNullOrEmpty(val) && val.ToLower().EndsWith(".xml"))
+							if(!string.IsNullOrEmpty(fileName) && fileName.ToLower().EndsWith(".xml"))
 							{
-								var newFileName = DataService.Instance.SaveProcessMap(null, DataService.Instance.LoadProcessMap(val));
-								pd.Value = newFileName + anchor;
+								var newFileName = DataService.Instance.SaveProcessMap(null, DataService.Instance.LoadProcessMap(fileName));
+								pd.Value = newFileName + mapText;
 
 								setNewValue = true;
 							}

@@ -52,10 +52,10 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension.BeldaviaLinkEdito
                 {
                     return "-1";
                 }
-                int pageId = int.Parse(Request["epiFolderId"]);
-                if (pageId > 0)
+                int folderId = int.Parse(Request["epiFolderId"]);
+                if (folderId > 0)
                 {
-                    return pageId.ToString();
+                    return folderId.ToString();
                 }
                 return "-1";
             }
@@ -86,10 +86,10 @@ namespace ProcessMap.EPiServer6.Extensions.ProcessMapExtension.BeldaviaLinkEdito
                 {
                     return "0";
                 }
-                int pageId = int.Parse(Request["epiParentPageId"]);
-                if (pageId > 0)
+                int parentId = int.Parse(Request["epiParentPageId"]);
+                if (parentId > 0)
                 {
-                    return pageId.ToString();
+                    return parentId.ToString();
                 }
                 return "0";
             }
