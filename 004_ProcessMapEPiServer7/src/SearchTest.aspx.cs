@@ -22,14 +22,14 @@ namespace ProcessMap.EPiServer7
                 type = ContentLinkType.Page;
             }
 
-            var results = DataService.Instance.SearchForContent(search, type, new ContentLink() { Id = Request["ownerContentId"] }, "");
-            string tbody = "";
-            while (results != null)
+            var link = DataService.Instance.SearchForContent(search, type, new ContentLink() { Id = Request["ownerContentId"] }, "");
+            string rowsHtml = "";
+            while (link != null)
             {
-                tbody += String.Format("<tr><td>{0}</td><td>{1}</td></tr>", HttpUtility.HtmlEncode(results.Id), HttpUtility.HtmlEncode(results.Title));
-                results = results.Parent;
+                rowsHtml += String.Format("<tr><td>{0}</td><td>{1}</td></tr>", HttpUtility.HtmlEncode(link.Id), HttpUtility.HtmlEncode(link.Title));
+                link = link.Parent;
             }
-            this.tbody.InnerHtml = tbody;
+            this.tbody.InnerHtml = rowsHtml;
         }
     }
 }

@@ -73,8 +73,8 @@ namespace ProcessMap.EPiServer7.Core
                     {
                         if(pair.Key is VirtualPathUnifiedProvider)
                         {
-                            var vppv = pair.Key as VirtualPathVersioningProvider;
-                            if(vppv == null || vppv.ShowInFileManager)
+                            var versioningProvider = pair.Key as VirtualPathVersioningProvider;
+                            if(versioningProvider == null || versioningProvider.ShowInFileManager)
                             {
                                 try
                                 {
@@ -161,10 +161,9 @@ namespace ProcessMap.EPiServer7.Core
                 return;
             }
             var relativePath = VirtualPathUtility.ToAppRelative(parent.Id);
-            var virtualPathProvider = (from pair in (from pair in VirtualPathToVirtualPathProviderDictionary
-                                                     select new { pair, virtualPath = pair.Key })
-                                       where relativePath.StartsWith(pair.virtualPath, StringComparison.InvariantCultureIgnoreCase)
-                                       select pair.pair.Value).FirstOrDefault();
+            var virtualPathProvider = (from pair in VirtualPathToVirtualPathProviderDictionary
+                                       where relativePath.StartsWith(pair.Key, StringComparison.InvariantCultureIgnoreCase)
+                                       select pair.Value).FirstOrDefault();
             if (virtualPathProvider == null)
             {
                 return;
@@ -286,10 +285,10 @@ namespace ProcessMap.EPiServer7.Core
                 return null;
             }
             var relativePath = VirtualPathUtility.ToAppRelative(searchString);
-            var virtualPathProvider = (from pair in (from pair in VirtualPathHandler.Instance.VirtualPathProviders
-                                                     select new { pair, virtualPath = pair.Value.Parameters["virtualPath"] })
-                                       where relativePath.StartsWith(pair.virtualPath, StringComparison.InvariantCultureIgnoreCase)
-                                       select pair.pair.Key).FirstOrDefault();
+            var virtualPathProvider = (from pair in VirtualPathHandler.Instance.VirtualPathProviders
+                                       let virtualPath = pair.Value.Parameters["virtualPath"]
+                                       where relativePath.StartsWith(virtualPath, StringComparison.InvariantCultureIgnoreCase)
+                                       select pair.Key).FirstOrDefault();
             if (virtualPathProvider == null)
             {
                 return null;
@@ -332,8 +331,7 @@ namespace ProcessMap.EPiServer7.Core
                 string url;
                 if (PermanentLinkMapper.TryToMapped(responseItem.Uri.ToString(), out url))
                 {
-                    var contentLinkReference = GetContentLinkReferenceFromUrl(url, ownerContentLink);
-                    return contentLinkReference;
+                    return GetContentLinkReferenceFromUrl(url, ownerContentLink);
                 }
             }
             return null;
@@ -373,31 +371,31 @@ namespace ProcessMap.EPiServer7.Core
                                                Id = virtualPath
                                            };
 
-            var parentLink = contentLinkReference;
+            var currentLink = contentLinkReference;
             var path = virtualPath;
             do
             {
-                if (rootVirtualPaths.Contains(parentLink.Id, StringComparer.CurrentCultureIgnoreCase))
+                if (rootVirtualPaths.Contains(currentLink.Id, StringComparer.CurrentCultureIgnoreCase))
                 {
                     break;
                 }
                 path = path.TrimEnd('/');
                 var index = path.LastIndexOf('/');
-                parentLink.Title = path;
+                currentLink.Title = path;
                 if (index > 0)
                 {
-                    parentLink.Title = path.Substring(index + 1);
+                    currentLink.Title = path.Substring(index + 1);
                     path = path.Substring(0, index + 1);
                     if (!string.IsNullOrEmpty(path) && path != "~/" && path != "/")
                     {
                         var link = new ContentLinkReference { Id = path };
-                        parentLink.Parent = link;
-                        parentLink = link;
+                        currentLink.Parent = link;
+                        currentLink = link;
                         continue;
                     }
                 }
-                parentLink = null;
-            } while (parentLink != null);
+                currentLink = null;
+            } while (currentLink != null);
             return contentLinkReference;
         }
 

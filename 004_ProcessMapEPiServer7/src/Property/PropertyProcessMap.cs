@@ -27,8 +27,7 @@ namespace ProcessMap.EPiServer7.Property
 
         public override EPiServer.Core.IPropertyControl CreatePropertyControl()
         {
-            var control = new PropertyProcessMapControl();
-            return control;
+            return new PropertyProcessMapControl();
         }
     }
 }

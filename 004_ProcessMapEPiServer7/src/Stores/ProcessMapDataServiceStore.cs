@@ -24,9 +24,9 @@ namespace ProcessMap.EPiServer7.Stores
             string identifier;
             if(fi.Exists && IsInsideDirectory(directory, fi))
             {
-                var fs = fi.OpenText();
-                identifier = DataService.Instance.SaveProcessMap(null, fs.ReadToEnd());
-                fs.Close();
+                var reader = fi.OpenText();
+                identifier = DataService.Instance.SaveProcessMap(null, reader.ReadToEnd());
+                reader.Close();
             }
             else
             {
@@ -34,9 +34,9 @@ namespace ProcessMap.EPiServer7.Stores
             }
             var moveFi = new FileInfo(directory.FullName + "\\" + identifier);
             moveFi.MoveTo(directory.FullName + "\\" + (identifier = TempFilePrefix + identifier));
-            string localization = CultureInfo.CurrentUICulture.TextInfo.CultureName;
+            string language = CultureInfo.CurrentUICulture.TextInfo.CultureName;
             string redirectUrl = PropertyProcessMapControlUtil.CreateProcessMapEditorUrl(pageId, parentPageId, folderId,
-                identifier, vertLine, horizLine, localization);
+                identifier, vertLine, horizLine, language);
 
             return Rest(redirectUrl);
         }

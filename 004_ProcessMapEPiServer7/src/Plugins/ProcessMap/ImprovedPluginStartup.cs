@@ -232,7 +232,7 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
 		private void RemoveOldTempFiles()
 		{
 			Log.Debug("Removing old files");
-			FileInfo[] tempFiles = XmlDir.GetFiles("temp__*.xml");
+			FileInfo[] tempFiles = XmlDir.GetFiles(TempFilePrefix + "*.xml");
 			// Only temp files older than one day are deleted, so recently created temp files of
 			// edits not yet saved survive.
 			foreach (var info in tempFiles.Where(info => info.CreationTime.AddDays(1) < DateTime.Now))
@@ -308,7 +308,7 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
 						}
 
 						PageData clone = origPageData.CreateWritableClone();
-						string val;
+						string fileName;
 						string keyWords;
 						string newFileName;
 
@@ -316,22 +316,22 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
 
 						foreach (PropertyData pd in clone.Property)
 						{
-							if (pd.PageDefinitionID == propertyDefId.GetValueOrDefault() && propertyDefId != null && pd.Value != null)
+							if (pd.PageDefinitionID == propertyDefId.Value && pd.Value != null)
 							{
-								val = pd.Value.ToString();
+								fileName = pd.Value.ToString();
 								keyWords = "";
 
-								if (val.Contains("|"))
+								if (fileName.Contains("|"))
 								{
-									keyWords = val.Substring(val.IndexOf("|"));
-									val = val.Substring(0, val.IndexOf("|"));
+									keyWords = fileName.Substring(fileName.IndexOf("|"));
+									fileName = fileName.Substring(0, fileName.IndexOf("|"));
 								} 
 								
-											if (!string.IsNullOrEmpty(val) && val.ToLower().EndsWith(".xml"))
+											if (!string.IsNullOrEmpty(fileName) && fileName.ToLower().EndsWith(".xml"))
 											{
 												// The diagram content is saved again to obtain a
 												// separate file name for the copy.
-												newFileName = CoreDataService.Instance.SaveProcessMap(null, CoreDataService.Instance.LoadProcessMap(val));
+												newFileName = CoreDataService.Instance.SaveProcessMap(null, CoreDataService.Instance.LoadProcessMap(fileName));
 												pd.Value = newFileName + "| " + keyWords;
 
 											   dirty = true;
@@ -416,12 +416,12 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
             }
             // Serializes file deletions across concurrent delete events.
             lock (FileLock) {
-                string PNGFile = xmlFile.Replace(".xml","");
+                string baseName = xmlFile.Replace(".xml","");
                 File.Delete(ProcessMapExtension.BaseEPiUtil.XMLDataPath + "\\" + xmlFile);
-                File.Delete(ProcessMapExtension.BaseEPiUtil.PendingPath + "\\" + PNGFile + ".png");
-                File.Delete(ProcessMapExtension.BaseEPiUtil.PendingPath + "\\" + PNGFile + ".html");
-                File.Delete(ProcessMapExtension.BaseEPiUtil.PublishedPath + "\\" + PNGFile + ".png");
-                File.Delete(ProcessMapExtension.BaseEPiUtil.PublishedPath + "\\" + PNGFile + ".html");
+                File.Delete(ProcessMapExtension.BaseEPiUtil.PendingPath + "\\" + baseName + ".png");
+                File.Delete(ProcessMapExtension.BaseEPiUtil.PendingPath + "\\" + baseName + ".html");
+                File.Delete(ProcessMapExtension.BaseEPiUtil.PublishedPath + "\\" + baseName + ".png");
+                File.Delete(ProcessMapExtension.BaseEPiUtil.PublishedPath + "\\" + baseName + ".html");
             }
                 
         }
@@ -432,12 +432,12 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
         /// </summary>
         private static void CopyResourceFiles()
         {
-            var pendingDirectory = new DirectoryInfo(ProcessMapExtension.BaseEPiUtil.TemplateFolderPath);
+            var templateDirectory = new DirectoryInfo(ProcessMapExtension.BaseEPiUtil.TemplateFolderPath);
             var imageDirectory = new DirectoryInfo(Path.Combine(ProcessMapExtension.BaseEPiUtil.TemplateFolderPath, "DocumentTypeImages"));
 
-            if (!pendingDirectory.Exists)
+            if (!templateDirectory.Exists)
             {
-                pendingDirectory.Create();
+                templateDirectory.Create();
             }
 
             if (!imageDirectory.Exists)
@@ -453,7 +453,7 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
                     continue;
                 }
 
-                var file = new FileInfo(pendingDirectory + "\\" + kvp.Key);
+                var file = new FileInfo(templateDirectory + "\\" + kvp.Key);
                 if (file.Exists) {
                     continue;
                 }

@@ -27,10 +27,10 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
             base.ModifyMetadata(metadata, attributes);
 
             // Common attributes
-            var propertyValue = (PropertyProcessMap)metadata.Model;
-            PropertyProcessMapControl propertyControl = (PropertyProcessMapControl)propertyValue.CreatePropertyControl();
-            var contentLinkProperty = propertyValue.Parent["icontent_contentlink"];
-            var parentLinkProperty = propertyValue.Parent["icontent_parentlink"];
+            var property = (PropertyProcessMap)metadata.Model;
+            PropertyProcessMapControl propertyControl = (PropertyProcessMapControl)property.CreatePropertyControl();
+            var contentLinkProperty = property.Parent["icontent_contentlink"];
+            var parentLinkProperty = property.Parent["icontent_parentlink"];
             int pageId = 0;
             int parentPageId = 0;
             if(contentLinkProperty != null && contentLinkProperty.Value is ContentReference)
@@ -42,9 +42,9 @@ namespace ProcessMap.EPiServer7.Plugins.ProcessMap
                 parentPageId = (parentLinkProperty.Value as ContentReference).ID;
             }
             object folderId = -1;
-            if (propertyValue.Parent["PageFolderID"] != null)
+            if (property.Parent["PageFolderID"] != null)
             {
-                folderId = propertyValue.Parent["PageFolderID"].Value;
+                folderId = property.Parent["PageFolderID"].Value;
             }
 
             // Localized strings
