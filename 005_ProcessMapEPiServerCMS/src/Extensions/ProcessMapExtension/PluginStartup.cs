@@ -71,8 +71,8 @@ namespace ProcessMap.EPiServerCMS.Extensions.ProcessMapExtension
 				if (instances > 1)
 					return;
 
-				Assembly episerverWeb = Assembly.Load("EPiServer");
-				Type initType = episerverWeb.GetType("EPiServer.Web.InitializationModule");
+				Assembly episerverAssembly = Assembly.Load("EPiServer");
+				Type initType = episerverAssembly.GetType("EPiServer.Web.InitializationModule");
 				if (initType != null)
 				{
 					var eventInfo = initType.GetEvent("FirstBeginRequest");
@@ -203,10 +203,10 @@ namespace ProcessMap.EPiServerCMS.Extensions.ProcessMapExtension
 			foreach (PageData p in pages)
 			{
 				DeleteMapsOnPage(p);
-				PageVersionCollection oldPages = PageVersion.List(p.PageLink, p.LanguageBranch);
-				foreach (PageVersion oldPage in oldPages)
+				PageVersionCollection pageVersions = PageVersion.List(p.PageLink, p.LanguageBranch);
+				foreach (PageVersion version in pageVersions)
 				{
-					DeleteMapsOnPage(DataFactory.Instance.GetPage(oldPage.ID));
+					DeleteMapsOnPage(DataFactory.Instance.GetPage(version.ID));
 				}
 			}
 			PageDataCollection children = DataFactory.Instance.GetChildren(objPage.PageLink);

@@ -110,25 +110,25 @@ namespace ProcessMap.EPiServerCMS.Extensions.ProcessMapExtension.BeldaviaLinkEdi
 			// Only the forms sign-in cookie that the launch URL hands on is set, no other cookie of the site.
 			if (sso.Name == FormsAuthentication.FormsCookieName)
 				Response.Cookies.Add(sso);
-			string value = Request.QueryString["url"];
-			if (!new EPiServerBeldaviaLinkEditorPlugin().ValidateURL(value))
+			string url = Request.QueryString["url"];
+			if (!new EPiServerBeldaviaLinkEditorPlugin().ValidateURL(url))
 				return;
-			if (value != null)
+			if (url != null)
 			{
-				PageReference pageRef = PageReference.ParseUrl(value);
+				PageReference pageRef = PageReference.ParseUrl(url);
 				if (pageRef != null && pageRef.ID != 0)
 				{
 					var page = DataFactory.Instance.GetPage(pageRef);
-					var jsnullvalidator = "document.getElementById('targetRadioEPiServer').checked = true;";
-					jsnullvalidator += "document.getElementById('episerverPageNameTarget').value = '" + HttpUtility.JavaScriptStringEncode(page.PageName) + " [" + pageRef.ID + "]';";
-					jsnullvalidator += "EPiServerBrowser_ValueInput('" + HttpUtility.JavaScriptStringEncode(value) + "');";
-					jsnullvalidator += "toggleTargetFields(document.getElementById('targetRadioEPiServer'));";
-					ScriptManager.RegisterStartupScript(this, GetType(), "urlSetterScript", jsnullvalidator, true);
+					var script = "document.getElementById('targetRadioEPiServer').checked = true;";
+					script += "document.getElementById('episerverPageNameTarget').value = '" + HttpUtility.JavaScriptStringEncode(page.PageName) + " [" + pageRef.ID + "]';";
+					script += "EPiServerBrowser_ValueInput('" + HttpUtility.JavaScriptStringEncode(url) + "');";
+					script += "toggleTargetFields(document.getElementById('targetRadioEPiServer'));";
+					ScriptManager.RegisterStartupScript(this, GetType(), "urlSetterScript", script, true);
 				}
 				else
 				{
 					var script = "document.getElementById('targetRadioEPiServerBeldaviaLinkEditorPlugin2').checked = true;";
-					script += "document.getElementById('uploadTargetInput').value = '" + HttpUtility.JavaScriptStringEncode(HttpUtility.UrlDecode(value)) + "';";
+					script += "document.getElementById('uploadTargetInput').value = '" + HttpUtility.JavaScriptStringEncode(HttpUtility.UrlDecode(url)) + "';";
 					script += "toggleTargetFields(document.getElementById('targetRadioEPiServerBeldaviaLinkEditorPlugin2'));";
 					ScriptManager.RegisterStartupScript(this, GetType(), "urlSetterScript", script, true);
 				}
