@@ -16,7 +16,7 @@ namespace ProcessMap.Tests.Server
     [CollectionDefinition("Site4")]
     public class Site4Collection : ICollectionFixture<Site4> { }
 
-    /// <summary>The EPiServer 4 plug-in (002) in its example site (the jobs in PlugInSiteTests).</summary>
+    /// <summary>The EPiServer 4 plug-in (002) in its example site (the tests in PlugInSiteTests).</summary>
     [Collection("Site4")]
     public class EPiServer4Tests : PlugInSiteTests
     {
@@ -42,7 +42,7 @@ namespace ProcessMap.Tests.Server
         }
     }
 
-    /// <summary>The jobs of the EPiServer 4 and CMS 5 plug-ins in their example sites (pages as in their content.xml).</summary>
+    /// <summary>What the EPiServer 4 and CMS 5 plug-ins do in their example sites (pages as in their content.xml).</summary>
     public abstract class PlugInSiteTests
     {
         protected const string Ext = "/Extensions/ProcessMapExtension/", Edit = "/ui/edit/EditPage.aspx?epslanguage=en&id=", Admin = Ext + "Client/OpenAdminClient.aspx";

@@ -8,7 +8,7 @@ namespace ProcessMap.Tests.Server
     [CollectionDefinition("Site5")]
     public class Site5Collection : ICollectionFixture<Site5> { }
 
-    /// <summary>The EPiServer CMS 5 plug-in (005) in its example site (the jobs in PlugInSiteTests).</summary>
+    /// <summary>The EPiServer CMS 5 plug-in (005) in its example site (the tests in PlugInSiteTests).</summary>
     [Collection("Site5")]
     public class EPiServerCMS5Tests : PlugInSiteTests
     {
